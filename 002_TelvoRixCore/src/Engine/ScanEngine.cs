@@ -1,11 +1,9 @@
 using System.Globalization;
 using System.Threading;
 using TelvoRix.Core.Abstractions;
-using TelvoRix.Core.Dependency;
 using TelvoRix.Core.Model;
 using TelvoRix.Core.Policy;
 using TelvoRix.Core.Rules;
-using TelvoRix.Core.Sast;
 using TelvoRix.Core.Sca;
 using TelvoRix.Core.Secrets;
 using TelvoRix.Core.Suppressions;

@@ -21,7 +21,7 @@ public sealed record RuleDefinition
     /// </summary>
     public Severity Severity { get; init; } = Severity.Medium;
     public Confidence Confidence { get; init; } = Confidence.Medium;
-    public FindingCategory Category { get; init; } = FindingCategory.Detection;
+    public FindingCategory Category { get; init; } = FindingCategory.Sast;
 
     /// <summary>Language scopes the rule applies to (empty means any file).</summary>
     public IReadOnlyList<string> Languages { get; init; } = Array.Empty<string>();
