@@ -138,12 +138,11 @@ public sealed class ScanEngine
         // The policy sees the result without policy or diagnostics, and counts only findings left
         // after suppressions and the baseline.
         var policy = EvaluatePolicy(request, rootPath, result, visible.Count, diagnostics);
-        var final = result with { Policy = policy };
-        // Ordered by severity and then by code, so the output is deterministic. Within the same
-        // severity and code, insertion order is kept.
-        final.Diagnostics = [.. diagnostics
+        // Diagnostics are ordered by severity and then by code, so the output is deterministic.
+        // Within the same severity and code, insertion order is kept.
+        var final = result with { Policy = policy, Diagnostics = [.. diagnostics
             .OrderBy(d => d.Severity)
-            .ThenBy(d => d.Code, StringComparer.Ordinal)];
+            .ThenBy(d => d.Code, StringComparer.Ordinal)] };
         return final;
     }
 
