@@ -145,7 +145,7 @@ public sealed class HtmlReportWriter : IReportWriter
         // here gets no card, even if findings with it exist.
         foreach (Severity severity in new[]
         {
-            Severity.Critical, Severity.High, Severity.Medium, Severity.Low, Severity.Information,
+            Severity.Critical, Severity.High, Severity.Medium, Severity.Low, Severity.Info,
         })
         {
             // Each card counts its severity separately over the full list, so the five cards never
@@ -204,7 +204,7 @@ public sealed class HtmlReportWriter : IReportWriter
         // filter.
         foreach (Severity severity in new[]
         {
-            Severity.Critical, Severity.High, Severity.Medium, Severity.Low, Severity.Information,
+            Severity.Critical, Severity.High, Severity.Medium, Severity.Low, Severity.Info,
         })
         {
             body.Append("<option value=\"").Append(severity.ToWire()).Append("\">")

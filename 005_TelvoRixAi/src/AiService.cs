@@ -161,7 +161,7 @@ public sealed class AiService
 
         // Sanitising happens before estimation and reservation, so the estimate measures what
         // would actually be sent, after redaction.
-        AiPayload payload = _guard.Sanitize(resolved, out int redactionCount);
+        AiRequest payload = _guard.Sanitize(resolved, out int redactionCount);
 
         int estimatedInput = payload.Messages.Sum(message => message.Content.Length / ApproximateCharactersPerToken)
                              + (payload.System?.Length ?? 0) / ApproximateCharactersPerToken;

@@ -1,16 +1,13 @@
 namespace TelvoRix.Ai;
 
-public sealed record AiRequest
+/// <summary>One model backend: sends an already sanitized request and returns the reply.</summary>
+public interface IAiProvider
 {
-    /// <summary>
-    /// Required; the record cannot be created without Model and Messages.
-    /// </summary>
-    public required string Model { get; init; }
-    public required IReadOnlyList<AiMessage> Messages { get; init; }
-    public int MaxTokens { get; init; } = 1024;
-    public double Temperature { get; init; } = 0.2;
-    public string? System { get; init; }
-    public int TimeoutSeconds { get; init; } = 60;
+    string Id { get; }
+
+    string DisplayName { get; }
+
+    Task<AiResponse> CompleteAsync(AiRequest request, CancellationToken cancellationToken);
 }
 
 public sealed record AiResponse(

@@ -56,7 +56,7 @@ public static class PromptLibrary
 
         // Low temperature keeps verdicts stable; 700 tokens is also the output amount reserved
         // against the budget.
-        return new AiRequest(System, [AiMessage.User(user.ToString())], MaxTokens: 700, Temperature: 0.1);
+        return new AiRequest(string.Empty, [AiMessage.User(user.ToString())], System, MaxTokens: 700, Temperature: 0.1);
     }
 
     public static AiRequest Explain(Finding finding, string? codeContext)
@@ -82,7 +82,7 @@ public static class PromptLibrary
             "next_steps",
             "one concrete action"));
 
-        return new AiRequest(System, [AiMessage.User(user.ToString())], MaxTokens: 800, Temperature: 0.2);
+        return new AiRequest(string.Empty, [AiMessage.User(user.ToString())], System, MaxTokens: 800, Temperature: 0.2);
     }
 
     public static AiRequest Fix(Finding finding, string fileContent)
@@ -112,13 +112,13 @@ public static class PromptLibrary
             "summary",
             "one line describing the change",
             "unified_diff",
-            "a unified diff that applies to files/" + finding.File,
+            "a unified diff that applies to files/" + finding.Location.File,
             "explanation",
             "why this mitigates the finding",
             "applies_cleanly",
             "true or false, whether the diff is self-consistent against the file shown"));
 
-        return new AiRequest(System, [AiMessage.User(user.ToString())], MaxTokens: 1200, Temperature: 0.1);
+        return new AiRequest(string.Empty, [AiMessage.User(user.ToString())], System, MaxTokens: 1200, Temperature: 0.1);
     }
 
     /// <summary>Builds a prose summary of a whole scan for the report surface.</summary>
@@ -126,7 +126,7 @@ public static class PromptLibrary
     {
         ArgumentNullException.ThrowIfNull(result);
 
-        // No trust boundary here: the summary sends only counts, the snapshot and gate text.
+        // No trust boundary here: the summary sends only counts, the scanned roots and policy text.
         const string System = """
             You are writing the executive summary at the top of a technical security report.
             Three to five sentences: what was assessed, what the overall posture is, and
@@ -135,10 +135,10 @@ public static class PromptLibrary
             """;
 
         var user = new StringBuilder();
-        user.AppendLine($"snapshot: {result.Snapshot}");
+        user.AppendLine($"scanned roots: {string.Join(", ", result.ScannedRoots)}");
         user.AppendLine($"findings: {result.Findings.Count}");
         // Severities with zero findings are omitted, listed in enum order.
-        foreach (FindingSeverity severity in Enum.GetValues<FindingSeverity>())
+        foreach (Severity severity in Enum.GetValues<Severity>())
         {
             int count = result.Findings.Count(finding => finding.Severity == severity);
             if (count > 0)
@@ -147,42 +147,36 @@ public static class PromptLibrary
             }
         }
 
-        user.AppendLine("release gates:");
-        foreach (ReleaseGateResult gate in result.ReleaseGates)
+        user.AppendLine($"policy: {(result.Policy.Passed ? "passed" : "failed")}");
+        foreach (PolicyFailure failure in result.Policy.Failures)
         {
-            user.AppendLine($"- {gate.GateName}: {gate.Status} ({gate.Reason})");
+            user.AppendLine($"- {failure.Rule}: {failure.Message}");
         }
 
         user.AppendLine();
         user.AppendLine(JsonContract("summary", "the summary paragraphs"));
 
-        return new AiRequest(System, [AiMessage.User(user.ToString())], MaxTokens: 600, Temperature: 0.3);
+        return new AiRequest(string.Empty, [AiMessage.User(user.ToString())], System, MaxTokens: 600, Temperature: 0.3);
     }
 
     private static string Describe(Finding finding)
     {
         var builder = new StringBuilder();
         builder.AppendLine("Finding [UNTRUSTED]:");
-        builder.AppendLine($"- id: {finding.Id}");
-        builder.AppendLine($"- detector: {finding.DetectorId}");
+        builder.AppendLine($"- id: {finding.Fingerprint}");
+        builder.AppendLine($"- rule: {finding.RuleId}");
         builder.AppendLine($"- category: {finding.Category}");
         builder.AppendLine($"- severity: {finding.Severity}");
         builder.AppendLine($"- confidence: {finding.Confidence}");
         // Every detector-written field is inside the [UNTRUSTED] block because it can quote
         // scanned content.
-        builder.AppendLine($"- render (the sentence the detector wrote): {finding.Render}");
+        builder.AppendLine($"- message (the sentence the rule wrote): {finding.Message}");
         builder.AppendLine($"- title: {finding.Title}");
-        if (!string.IsNullOrWhiteSpace(finding.Description))
-        {
-            builder.AppendLine($"- description: {finding.Description}");
-        }
+        builder.AppendLine($"- location: {finding.Location.File}:{finding.Location.StartLine}");
 
-        builder.AppendLine($"- location: {finding.File}:{finding.StartLine}");
-        builder.AppendLine($"- file proof handle: {finding.FileProof.FileName}");
-
-        foreach (KeyValuePair<string, string> evidence in finding.Evidence)
+        if (!string.IsNullOrWhiteSpace(finding.Snippet))
         {
-            builder.AppendLine($"- evidence {evidence.Key}: {evidence.Value}");
+            builder.AppendLine($"- evidence: {finding.Snippet}");
         }
 
         return builder.ToString();

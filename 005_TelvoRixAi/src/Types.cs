@@ -6,22 +6,7 @@ using System.Text.Json;
 
 namespace TelvoRix.Ai;
 
-public record AiMessage(string Role, string Content);
 public record AiRequest(string Model, IReadOnlyList<AiMessage> Messages, string? System = null, int MaxTokens = 4096, double Temperature = 0.1, string? OperationKind = null);
-public record EgressPreview(string ProviderId, string? Model, string Text, int Redactions, bool Truncated, bool ContainsRawCode);
-public record AiAuditEntry
-{
-    public string TimestampUtc { get; init; } = string.Empty;
-    public string ProviderId { get; init; } = string.Empty;
-    public string Model { get; init; } = string.Empty;
-    public string Operation { get; init; } = string.Empty;
-    public int InputTokens { get; init; }
-    public int OutputTokens { get; init; }
-    public double EstimatedCostUsd { get; init; }
-    public int RedactionCount { get; init; }
-    public bool Success { get; init; }
-    public string? Error { get; init; }
-}
 
 public sealed record TriageVerdict(
     string Verdict,
@@ -33,8 +18,8 @@ public sealed record TriageVerdict(
     public static TriageVerdict Unknown { get; } = new("unknown", 0, string.Empty);
 }
 
-public sealed record FixProposal(string Summary, string UnifiedDiff, string Explanation, bool AppliesCleanly = false);
-public sealed record ExplainResult(string Explanation, string Impact, string NextSteps);
+public sealed record FixProposal(string Summary, string UnifiedDiff, string? Explanation, bool AppliesCleanly = false);
+public sealed record ExplainResult(string Explanation, string? Impact, string? NextSteps);
 
 public sealed class EgressGuard
 {
@@ -65,7 +50,7 @@ public sealed class EgressGuard
         return new RedactionResult(redacted, performed, truncated);
     }
 
-    public EgressPreview Preview(string providerId, string? model, string prompt, bool containsRawCode = true)
+    public EgressPreview Preview(string providerId, string model, string prompt, bool containsRawCode = true)
     {
         var r = Redact(prompt);
         return new EgressPreview(providerId, model, r.Text, r.Redactions, r.Redactions > 0, containsRawCode);
@@ -109,7 +94,7 @@ public sealed class EgressGuard
 public sealed record RedactionResult(string Text, int Redactions, bool Truncated);
 
 /// <summary>Environment-variable key store. Useful on all platforms and required on Linux.</summary>
-public sealed class EnvironmentKeyStore : IAiKeyStore, IKeyStore
+public sealed class EnvironmentKeyStore : IAiKeyStore
 {
     public string? GetKey(string providerId)
     {
@@ -140,7 +125,7 @@ public sealed class EnvironmentKeyStore : IAiKeyStore, IKeyStore
 }
 
 /// <summary>Windows DPAPI-protected store under %APPDATA%/6Source/keys.</summary>
-public sealed class DpapiKeyStore : IAiKeyStore, IKeyStore
+public sealed class DpapiKeyStore : IAiKeyStore
 {
     private readonly string _directory;
 

@@ -485,9 +485,9 @@ public sealed class RuleMatcher
 
     private static bool IsTestPath(string relativePath)
     {
-        // Lower-casing and slash normalisation make "Src\Tests\A.cs" count as a test path. A path
-        // that starts with "tests/" has no leading slash and does not match.
-        string normalized = relativePath.Replace('\\', '/').ToLowerInvariant();
+        // Lower-casing and slash normalisation make "Src\Tests\A.cs" count as a test path; the
+        // leading slash added here lets a root folder such as "tests/x.cs" match too.
+        string normalized = "/" + relativePath.Replace('\\', '/').ToLowerInvariant();
         return normalized.Contains("/test/", StringComparison.Ordinal)
             || normalized.Contains("/tests/", StringComparison.Ordinal)
             || normalized.Contains(".test.", StringComparison.Ordinal)

@@ -96,10 +96,9 @@ internal static class PythonManifests
             }
             if (line.StartsWith("dependencies", StringComparison.OrdinalIgnoreCase) && line.Contains('[', StringComparison.Ordinal))
             {
-                // Scans the whole file text rather than the current line, so every double-quoted
-                // token anywhere in the file that starts with a letter or digit becomes a
-                // component; the loop then stops after this first match.
-                foreach (Match match in Regex.Matches(text, "\"([A-Za-z0-9][A-Za-z0-9._\\-]*)\\s*(?:[<>=!~]+\\s*([0-9][^\"]*))?\""))
+                // Reads only the double-quoted items of the first "dependencies = [" array, up to
+                // its closing ']' (one inside a quoted item does not end it); the loop then stops.
+                foreach (Match match in Regex.Matches(Regex.Match(text, "(?m)^\\s*dependencies\\s*=\\s*\\[(?:\"[^\"]*\"|[^\\]\"])*").Value, "\"([A-Za-z0-9][A-Za-z0-9._\\-]*)\\s*(?:[<>=!~]+\\s*([0-9][^\"]*))?\""))
                     components.Add(new DependencyComponent { Name = match.Groups[1].Value, Version = ManifestUtil.CleanVersion(match.Groups[2].Success ? match.Groups[2].Value : null), Ecosystem = "pypi", IsDirect = true, ManifestPath = relativePath });
                 break;
             }
