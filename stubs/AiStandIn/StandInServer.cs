@@ -2,7 +2,7 @@
 // this small local server plays one for the AI library's providers and tests. It answers the
 // OpenAI-compatible chat-completions shape (`/chat/completions`, also `/v1/chat/completions`), the
 // Anthropic messages shape (`/messages`, also `/v1/messages`) and `/cli`, where the `claude` and
-// `codex` scripts in ../bin post the prompt they read on stdin. Each reply is computed from the
+// `codex` scripts in ../cli post the prompt they read on stdin. Each reply is computed from the
 // request: the JSON fields that the prompt's contract names, filled from what the prompt holds (the
 // rule id, the location, the counts), and token counts from the text (four characters a token).
 // Any path under `/prose/` answers in plain prose instead, like a model that ignores the contract.
