@@ -6,6 +6,7 @@ using TelvoRix.Core.Model;
 using TelvoRix.Core.Rules;
 using TelvoRix.Reporting;
 using TelvoRix.Signatures;
+using TelvoRix.Signatures.Pack;
 
 namespace TelvoRix.Cli;
 
@@ -31,7 +32,7 @@ public static class Program
             {
                 ["scan", var path, .. var rest] => await ScanAsync(path, Options(rest), loggerFactory),
                 ["baseline", var path, .. var rest] => await BaselineAsync(path, Options(rest), loggerFactory),
-                ["rule", "test", var path] => await RuleTestAsync(path, loggerFactory),
+                ["rule", "test", var path] => await RuleTestAsync(path),
                 _ => Fail(Usage),
             };
         }
@@ -77,14 +78,14 @@ public static class Program
         return 0;
     }
 
-    private static async Task<int> RuleTestAsync(string path, ILoggerFactory loggerFactory)
+    private static async Task<int> RuleTestAsync(string path)
     {
         if (!File.Exists(path) && !Directory.Exists(path))
         {
             throw new ScanInputException("Path does not exist: " + path);
         }
 
-        var pack = await CreateRuleProvider(loggerFactory).LoadAsync(path, CancellationToken.None);
+        var pack = await new SignedRulePackProvider(new PhysicalFileSystem()).LoadAsync(path, CancellationToken.None);
         var results = RuleTestRunner.Run(pack);
         foreach (var failure in results.SelectMany(r => r.Failures.Select(f => $"{r.RuleId}: {f}")))
         {
@@ -109,11 +110,9 @@ public static class Program
             UseCache = options.ContainsKey("--incremental"),
             ScanGitHistory = options.ContainsKey("--history"),
         };
-        var engine = new ScanEngine(CreateRuleProvider(loggerFactory), fileSystem, TimeProvider.System, loggerFactory);
+        var engine = new ScanEngine(new SignedRulePackProvider(fileSystem), fileSystem, TimeProvider.System, loggerFactory);
         return engine.ScanAsync(request);
     }
-
-    private static IRuleProvider CreateRuleProvider(ILoggerFactory loggerFactory) => throw new NotImplementedException();
 
     private static string ScanRoot(string path) => File.Exists(path) ? Path.GetDirectoryName(Path.GetFullPath(path))! : path;
 
