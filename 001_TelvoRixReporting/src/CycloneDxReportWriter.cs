@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using TelvoRix.Core.Model;
 
@@ -15,16 +14,7 @@ public sealed class CycloneDxReportWriter : IReportWriter
     public Task WriteAsync(ScanResult result, ReportOptions options, Stream stream, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // The same order as the JSON report's components, so the serial number seed is stable.
-        var components = result.Components
-            .OrderBy(component => component.Ecosystem, StringComparer.Ordinal)
-            .ThenBy(component => component.Name, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(component => component.Version, StringComparer.Ordinal)
-            .ToList();
-        string timestamp = options.EffectiveTimestamp.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-        // The serial number is derived from the name, the time and the contents: fixed when
-        // deterministic, and new for each wall-clock run otherwise.
-        string seed = string.Join('\n', new[] { Format, options.BaseName, timestamp }.Concat(components.Select(component => component.Purl)));
+        var (components, timestamp, seed) = ReportFormat.Sbom(Format, result, options);
         using var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true });
 
         writer.WriteStartObject();

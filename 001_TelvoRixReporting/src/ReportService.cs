@@ -87,6 +87,22 @@ public static class ReportFormat
     /// <summary>Total findings, including suppressed ones; every report shows the whole picture, with
     /// suppression marked per finding.</summary>
     public static int Total(ScanResult result) => result.Findings.Count;
+
+    /// <summary>
+    /// The components in the JSON report's order, and the seed of a bill of materials' unique id:
+    /// derived from the format, the name, the time and the contents, so it is fixed when
+    /// deterministic and new for each wall-clock run.
+    /// </summary>
+    public static (List<DependencyComponent> Components, string Timestamp, string Seed) Sbom(string format, ScanResult result, ReportOptions options)
+    {
+        var components = result.Components
+            .OrderBy(component => component.Ecosystem, StringComparer.Ordinal)
+            .ThenBy(component => component.Name, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(component => component.Version, StringComparer.Ordinal)
+            .ToList();
+        string timestamp = options.EffectiveTimestamp.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        return (components, timestamp, string.Join('\n', new[] { format, options.BaseName, timestamp }.Concat(components.Select(component => component.Purl))));
+    }
 }
 
 /// <summary>Maps a report format name to its <see cref="IReportWriter" /> and exposes the set of

@@ -15,15 +15,7 @@ public sealed class SpdxReportWriter : IReportWriter
     public Task WriteAsync(ScanResult result, ReportOptions options, Stream stream, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var components = result.Components
-            .OrderBy(component => component.Ecosystem, StringComparer.Ordinal)
-            .ThenBy(component => component.Name, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(component => component.Version, StringComparer.Ordinal)
-            .ToList();
-        string created = options.EffectiveTimestamp.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-        // The namespace must be unique per document: it is derived from the name, the time and
-        // the contents, so it is fixed when deterministic and new for each wall-clock run.
-        string seed = string.Join('\n', new[] { Format, options.BaseName, created }.Concat(components.Select(component => component.Purl)));
+        var (components, created, seed) = ReportFormat.Sbom(Format, result, options);
         using var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true });
 
         writer.WriteStartObject();
