@@ -80,11 +80,6 @@ public static class Program
 
     private static async Task<int> RuleTestAsync(string path)
     {
-        if (!File.Exists(path) && !Directory.Exists(path))
-        {
-            throw new ScanInputException("Path does not exist: " + path);
-        }
-
         var pack = await new SignedRulePackProvider(new PhysicalFileSystem()).LoadAsync(path, CancellationToken.None);
         var results = RuleTestRunner.Run(pack);
         foreach (var failure in results.SelectMany(r => r.Failures.Select(f => $"{r.RuleId}: {f}")))
