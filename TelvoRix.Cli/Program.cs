@@ -20,6 +20,8 @@ public static class Program
         """;
 
     private static readonly string[] Flags = ["--incremental", "--history"];
+    private static readonly string[] ScanOptions = ["--out", "--format", "--rules", "--baseline", "--policy", "--advisories", "--diff", .. Flags];
+    private static readonly string[] BaselineOptions = ["--out", "--rules"];
 
     public static async Task<int> Main(string[] args)
     {
@@ -30,13 +32,13 @@ public static class Program
         {
             return args switch
             {
-                ["scan", var path, .. var rest] => await ScanAsync(path, Options(rest), loggerFactory),
-                ["baseline", var path, .. var rest] => await BaselineAsync(path, Options(rest), loggerFactory),
+                ["scan", var path, .. var rest] => await ScanAsync(path, Options(rest, ScanOptions), loggerFactory),
+                ["baseline", var path, .. var rest] => await BaselineAsync(path, Options(rest, BaselineOptions), loggerFactory),
                 ["rule", "test", var path] => await RuleTestAsync(path),
                 _ => Fail(Usage),
             };
         }
-        catch (Exception ex) when (ex is ScanInputException or RulePackIntegrityException or ArgumentException)
+        catch (Exception ex) when (ex is ScanInputException or RulePackIntegrityException or ArgumentException or IOException or UnauthorizedAccessException)
         {
             return Fail(ex.Message);
         }
@@ -82,6 +84,11 @@ public static class Program
     {
         var pack = await new SignedRulePackProvider(new PhysicalFileSystem()).LoadAsync(path, CancellationToken.None);
         var results = RuleTestRunner.Run(pack);
+        foreach (var diagnostic in pack.Diagnostics)
+        {
+            Console.WriteLine(diagnostic);
+        }
+
         foreach (var failure in results.SelectMany(r => r.Failures.Select(f => $"{r.RuleId}: {f}")))
         {
             Console.WriteLine(failure);
@@ -89,7 +96,7 @@ public static class Program
 
         var failed = results.Count(r => r.Failures.Count > 0);
         Console.WriteLine($"{results.Count - failed} rule(s) passed, {failed} failed");
-        return failed == 0 ? 0 : 1;
+        return failed == 0 && pack.Diagnostics.Count == 0 ? 0 : 1;
     }
 
     private static Task<ScanResult> RunScanAsync(string path, Dictionary<string, string?> options, IFileSystem fileSystem, ILoggerFactory loggerFactory)
@@ -111,13 +118,13 @@ public static class Program
 
     private static string ScanRoot(string path) => File.Exists(path) ? Path.GetDirectoryName(Path.GetFullPath(path))! : path;
 
-    /// <summary>Reads <c>--name value</c> pairs and the value-less flags; anything else is a bad command line.</summary>
-    private static Dictionary<string, string?> Options(string[] args)
+    /// <summary>Reads the command's <c>--name value</c> pairs and value-less flags; anything else is a bad command line.</summary>
+    private static Dictionary<string, string?> Options(string[] args, string[] allowed)
     {
         var options = new Dictionary<string, string?>(StringComparer.Ordinal);
         for (var i = 0; i < args.Length; i++)
         {
-            if (!args[i].StartsWith("--", StringComparison.Ordinal))
+            if (!allowed.Contains(args[i]))
             {
                 throw new ArgumentException($"Unexpected argument '{args[i]}'.\n{Usage}");
             }

@@ -26,8 +26,8 @@ public static class RuleTestRunner
         // A rule that declares no languages is tested as C#, so its fixtures get a .cs extension.
         string language = rule.Languages.Count > 0 ? rule.Languages[0] : "csharp";
         // The matcher holds only this rule, yet findings are still filtered by id below, so any
-        // finding carrying another id does not count as a match.
-        RuleMatcher matcher = new([rule]);
+        // finding carrying another id does not count as a match. A deprecated rule is tested too.
+        RuleMatcher matcher = new([rule with { Deprecated = false }]);
 
         int positive = rule.Tests.Count(test => test.Positive);
         int negative = rule.Tests.Count(test => !test.Positive);

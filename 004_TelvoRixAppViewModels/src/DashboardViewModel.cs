@@ -63,11 +63,14 @@ public sealed class DashboardViewModel : ObservableObject
         get
         {
             // Under a minute the value keeps one decimal place, e.g. 42.35 reads as "42.4s". From
-            // 60 seconds it switches to minutes and seconds, e.g. 125 reads as "2:05". The "m"
-            // pattern drops hours, so 3725 seconds shows as "2:05" too.
+            // 60 seconds it switches to minutes and seconds, e.g. 125 reads as "2:05", and from an
+            // hour to hours, minutes and seconds, e.g. 3725 reads as "1:02:05".
+            TimeSpan span = TimeSpan.FromSeconds(_seconds);
             return _seconds < 60
                 ? string.Create(CultureInfo.CurrentCulture, $"{_seconds:0.0}s")
-                : TimeSpan.FromSeconds(_seconds).ToString(@"m\:ss", CultureInfo.CurrentCulture);
+                : _seconds < 3600
+                    ? span.ToString(@"m\:ss", CultureInfo.CurrentCulture)
+                    : string.Create(CultureInfo.CurrentCulture, $"{(int)span.TotalHours}:{span:mm}:{span:ss}");
         }
     }
 

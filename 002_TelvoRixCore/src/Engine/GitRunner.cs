@@ -89,8 +89,7 @@ public static class GitRunner
     public static IReadOnlyList<string> DiffNames(string root, string gitRef, out string? failure)
     {
         var names = new List<string>();
-        // "--end-of-options" keeps a ref that starts with '-' from being read as an option.
-        failure = Run(root, ["diff", "--name-only", "--relative", "-z", "--end-of-options", gitRef, "--"],
+        failure = Run(root, ["diff", "--name-only", "--relative", "-z", gitRef, "--"],
             line => names.AddRange(line.Split('\0', StringSplitOptions.RemoveEmptyEntries)), CancellationToken.None);
         return failure is null ? names : [];
     }

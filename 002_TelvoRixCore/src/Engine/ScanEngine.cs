@@ -55,6 +55,7 @@ public sealed class ScanEngine
 
         progress?.Report(new ScanProgress("rules", 0, 1));
         var rulePack = await _ruleProvider.LoadAsync(request.RulePackPath, cancellationToken).ConfigureAwait(false);
+        diagnostics.AddRange(rulePack.Diagnostics.Select(message => ScanDiagnostic.Warning("6S-RULE-001", message)));
         var vulnerabilities = string.IsNullOrWhiteSpace(request.VulnerabilityDatabasePath)
             ? VulnerabilityDatabase.LoadEmbedded(_logger)
             : VulnerabilityDatabase.LoadFromFile(_fileSystem, request.VulnerabilityDatabasePath!, _logger);

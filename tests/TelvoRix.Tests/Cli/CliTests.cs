@@ -2,7 +2,7 @@ using TelvoRix.Cli;
 
 namespace TelvoRix.Tests;
 
-/// <summary>The telvorix command through its entry point (job 22); console redirection keeps these in one class.</summary>
+/// <summary>The telvorix command through its entry point; console redirection keeps these in one class.</summary>
 public sealed class CliTests
 {
     private static async Task<(int Exit, string Output)> Run(params string[] args)
@@ -56,7 +56,7 @@ public sealed class CliTests
     }
 
     [Fact]
-    public async Task RuleTest_FailsOnAPositiveCaseThatDoesNotMatch()
+    public async Task RuleTest_FailsOnAPositiveCaseThatDoesNotMatchOrABrokenFile()
     {
         using var dir = new TempDir();
         var rules = dir.Write("rules.yml", """
@@ -76,14 +76,25 @@ public sealed class CliTests
 
         Assert.Equal(1, exit);
         Assert.Contains("6S-TEST-001", output);
+        dir.Write("broken/broken.yml", "- id: BROKEN\n  title: [unclosed\n");
+        (exit, output) = await Run("rule", "test", Path.Combine(dir.Path, "broken"));
+        Assert.Equal(1, exit);
+        Assert.Contains("broken.yml: cannot parse YAML", output);
     }
 
     [Fact]
-    public async Task MissingPathOrBadCommandLine_ExitsTwo()
+    public async Task MissingPathBadCommandLineOrFileError_ExitsTwo()
     {
         var (exit, output) = await Run("scan", "/no/such/folder");
         Assert.Equal(2, exit);
         Assert.Contains("Path does not exist: /no/such/folder", output);
         Assert.Equal(2, (await Run("scan", ".", "--format")).Exit);
+        using var dir = new TempDir();
+        var file = dir.Write("report", "taken");
+        Assert.Equal(2, (await Run("scan", dir.Path, "--polcy", "policy.yml")).Exit);
+        Assert.Equal(2, (await Run("baseline", dir.Path, "--history")).Exit);
+        (exit, output) = await Run("scan", dir.Path, "--out", file);
+        Assert.Equal(2, exit);
+        Assert.DoesNotContain("   at ", output);
     }
 }

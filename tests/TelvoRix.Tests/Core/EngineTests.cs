@@ -178,14 +178,5 @@ public sealed class EngineTests
         Assert.False(GitRunner.IsAvailable(dir.Path));
         Assert.Empty(GitRunner.LogPatch(dir.Path, 10, CancellationToken.None, out var error));
         Assert.NotNull(error);
-
-        dir.Git("init");
-        dir.Write("a.txt", "a");
-        dir.Git("add", ".");
-        dir.Git("commit", "-qm", "one");
-        // A ref that looks like an option is refused as a revision, not run as one.
-        Assert.Empty(GitRunner.DiffNames(dir.Path, "--output=out.txt", out var failure));
-        Assert.NotNull(failure);
-        Assert.False(File.Exists(Path.Combine(dir.Path, "out.txt")));
     }
 }

@@ -6,7 +6,7 @@ using TelvoRix.Core.Rules;
 
 namespace TelvoRix.Tests;
 
-/// <summary>IaC, suppressions, baseline and policy through the scan engine (jobs 4, 8, 9, 10).</summary>
+/// <summary>IaC, suppressions, baseline and policy through the scan engine.</summary>
 public class PipelineTests
 {
     private static Task<ScanResult> Scan(string path, Func<ScanRequest, ScanRequest>? configure = null)

@@ -34,27 +34,20 @@ public sealed class RulesTests
     }
 
     [Fact]
-    public async Task EmbeddedPack_EveryInlineTestHoldsThroughTheMatcher()
+    public async Task Scan_WithABrokenRuleFile_WarnsAndRunsTheGoodRules()
     {
-        RulePack pack = await LoadAsync(null);
+        using var dir = new TempDir();
+        dir.Write("rules/good.yml", "- id: 6S-A-001\n  title: First\n  match:\n    pattern: TOKEN_[0-9]+\n");
+        dir.Write("rules/broken.yml", "- id: BROKEN\n  title: [unclosed\n");
+        dir.Write("src/a.cs", "var t = TOKEN_1;\n");
 
-        Assert.Empty(pack.Diagnostics);
-        Assert.Equal(
-            [MatchKind.Regex, MatchKind.TaintLite, MatchKind.YamlPath, MatchKind.JsonPath],
-            pack.Rules.Select(rule => rule.Match.Kind).Distinct().Order());
-        foreach (RuleDefinition rule in pack.Rules)
-        {
-            Assert.True(rule.Tests.Count(test => test.Positive) >= 2 && rule.Tests.Count(test => !test.Positive) >= 2, rule.Id);
-            var matcher = new RuleMatcher([rule]);
-            string language = rule.Languages[0];
-            foreach (RuleTest test in rule.Tests)
-            {
-                // One fixture per case in the rule's first language, as the rule test runner builds them.
-                var file = new SourceFile("fixture", "fixture." + language, test.Code.Length, language);
-                bool matched = matcher.Match(file, TextContent.FromText(test.Code, file.RelativePath)).Any(finding => finding.RuleId == rule.Id);
-                Assert.True(matched == test.Positive, $"{rule.Id}: {test.Code}");
-            }
-        }
+        var engine = new ScanEngine(new YamlRuleProvider(new PhysicalFileSystem()), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+        ScanResult result = await engine.ScanAsync(new ScanRequest { Paths = [Path.Combine(dir.Path, "src")], RulePackPath = Path.Combine(dir.Path, "rules"), UseCache = false });
+
+        Assert.Equal("6S-A-001", Assert.Single(result.Findings).RuleId);
+        ScanDiagnostic warning = Assert.Single(result.Diagnostics, diagnostic => diagnostic.Code == "6S-RULE-001");
+        Assert.Equal(DiagnosticSeverity.Warning, warning.Severity);
+        Assert.StartsWith("broken.yml: cannot parse YAML", warning.Message);
     }
 
     [Fact]

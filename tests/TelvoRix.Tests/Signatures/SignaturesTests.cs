@@ -110,6 +110,7 @@ public sealed class SignaturesTests
 
         Assert.Equal((Rule.Id, 3, 2), (result.RuleId, result.Positive, result.Negative));
         Assert.Equal(["Positive test did not match: var t = Load();"], result.Failures);
+        Assert.Empty(RuleTestRunner.RunRule(Rule with { Deprecated = true }).Failures);
         RulePack embedded = await new SignedRulePackProvider(new PhysicalFileSystem()).LoadAsync(null, CancellationToken.None);
         Assert.All(RuleTestRunner.Run(embedded), rule => Assert.Empty(rule.Failures));
     }

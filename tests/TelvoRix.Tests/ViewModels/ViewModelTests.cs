@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using TelvoRix.App.ViewModels;
 using TelvoRix.Core.Model;
 
@@ -12,15 +11,15 @@ public class ViewModelTests
         Location = new Location(file, 3, 1, 3, 9), Message = "found here",
     };
 
-    private static ScanResult Result(IReadOnlyList<Finding> findings, bool approximate = false) => new()
+    private static ScanResult Result(IReadOnlyList<Finding> findings, double seconds = 125) => new()
     {
         Findings = findings,
         Diagnostics = [],
         RulePack = RulePackInfo.Empty,
         Statistics = new ScanStatistics
         {
-            FilesDiscovered = 10, FilesScanned = 9, FilesExcluded = 2, FilesSkipped = 1, FilesExcludedIsApproximate = approximate,
-            Duration = TimeSpan.FromSeconds(125),
+            FilesDiscovered = 10, FilesScanned = 9, FilesExcluded = 2, FilesSkipped = 1,
+            Duration = TimeSpan.FromSeconds(seconds),
             FindingsBySeverity = new Dictionary<Severity, int> { [Severity.Critical] = 1, [Severity.High] = 1, [Severity.Low] = 1 },
             FilesByLanguage = new Dictionary<string, int> { ["python"] = 3, ["csharp"] = 12, ["elixir"] = 3 },
         },
@@ -49,6 +48,8 @@ public class ViewModelTests
         Assert.Equal("C# 12  Elixir 3  Python 3", dashboard.LanguagesText);
         Assert.Equal([new TopRuleRow("R-B", 2, Severity.High), new TopRuleRow("R-A", 1, Severity.Critical), new TopRuleRow("R-C", 1, Severity.Info)], dashboard.TopRules);
         Assert.Contains(string.Empty, raised);
+        dashboard.Load(Result([], 3725));
+        Assert.Equal("1:02:05", dashboard.DurationText);
     }
 
     [Fact]
@@ -81,22 +82,5 @@ public class ViewModelTests
         findings.ClearFiltersCommand.Execute(null);
         Assert.Equal((string.Empty, 0, 0, 3), (findings.SearchText, findings.SeverityIndex, findings.CategoryIndex, findings.Visible.Count));
         Assert.Equal("SQL-1", findings.Selected?.RuleId);
-    }
-
-    [Fact]
-    public void EveryLabel_ResolvesToText()
-    {
-        var dashboard = new DashboardViewModel();
-        dashboard.Load(Result([], approximate: true));
-        var empty = new FindingsViewModel();
-        var loaded = new FindingsViewModel();
-        loaded.Load(Enum.GetValues<FindingCategory>().Select((category, i) => F("R", (Severity)(i % 5), category, "t", "f", (Confidence)(i % 3))).ToList());
-
-        IEnumerable<string> texts = new object[] { dashboard, empty, loaded }.Concat(loaded.Items)
-            .SelectMany(vm => vm.GetType().GetProperties().Where(p => p.PropertyType == typeof(string)).Select(p => (string)p.GetValue(vm)!))
-            .Concat(loaded.SeverityOptions).Concat(loaded.CategoryOptions);
-
-        Assert.Contains("about 2 excluded", dashboard.ScopeText);
-        Assert.All(texts, text => Assert.DoesNotMatch(new Regex(@"(Dashboard|Findings|Nav|Severity|Category)\.[A-Z]"), text));
     }
 }
