@@ -354,13 +354,14 @@ public sealed class RuleMatcher
     }
 
     /// <summary>
-    /// A zero length gives an empty range at the start position; otherwise the end is the last
-    /// matched character, not one past it.
+    /// A zero length gives an empty range at the start position; otherwise the end is one past
+    /// the last matched character, as in SARIF.
     /// </summary>
     private Finding BuildFinding(CompiledRule rule, SourceFile file, TextContent text, int index, int length)
     {
         (int line, int column) = text.GetLinePosition(index);
         (int endLine, int endColumn) = length > 0 ? text.GetLinePosition(index + length - 1) : (line, column);
+        endColumn += length > 0 ? 1 : 0;
 
         RuleDefinition definition = rule.Rule;
         return new Finding

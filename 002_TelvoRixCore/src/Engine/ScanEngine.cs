@@ -252,9 +252,9 @@ public sealed class ScanEngine
         var result = new List<Finding>();
         foreach (var finding in findings)
         {
-            // The key is rule, file, start line and start column. Two findings differing only in
-            // message or end position collapse, and the first one seen wins.
-            var key = string.Join('|', finding.RuleId, finding.Location.File, finding.Location.StartLine.ToString(CultureInfo.InvariantCulture), finding.Location.StartColumn.ToString(CultureInfo.InvariantCulture));
+            // The key is rule, file, start line, start column and package. Two findings differing only
+            // in message or end position collapse, and the first one seen wins.
+            var key = string.Join('|', finding.RuleId, finding.Location.File, finding.Location.StartLine.ToString(CultureInfo.InvariantCulture), finding.Location.StartColumn.ToString(CultureInfo.InvariantCulture), finding.PackageName, finding.PackageVersion);
             if (seen.Add(key))
             {
                 result.Add(finding);
@@ -490,7 +490,9 @@ public sealed class ScanEngine
                 return PolicyEvaluation.NotEvaluated;
             }
 
-            return PolicyEngine.Evaluate(policy, result, newFindings, policyPath!);
+            // The new findings are the result's findings; those of ignored rules are not counted.
+            var ignored = result.Findings.Count(finding => policy.IgnoreRules.Contains(finding.RuleId, StringComparer.OrdinalIgnoreCase));
+            return PolicyEngine.Evaluate(policy, result, newFindings - ignored, policyPath!);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

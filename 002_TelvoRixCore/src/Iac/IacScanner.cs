@@ -191,14 +191,10 @@ public sealed class IacScanner : IScanner
         foreach (Match match in UserLine.Matches(text.Text))
         {
             // The flag is set by any USER line, including "USER root". runsAsRoot then catches
-            // explicit root ("root", "0" or "0:<group>"). One root USER anywhere triggers the
-            // finding even if a later line switches away.
+            // explicit root ("root", "0" or "0:<group>"); the last USER line decides.
             hasNonRootUser = true;
             var user = match.Groups["user"].Value;
-            if (user == "root" || user == "0" || user.StartsWith("0:", StringComparison.Ordinal))
-            {
-                runsAsRoot = true;
-            }
+            runsAsRoot = user == "root" || user == "0" || user.StartsWith("0:", StringComparison.Ordinal);
         }
 
         // Reported on line 1 because there is no single offending line when USER is absent.
@@ -441,10 +437,9 @@ public sealed class IacScanner : IScanner
                 }
 
                 var image = container.GetString("image");
-                // Only the presence of any colon is checked here, so "registry:5000/app" with no
-                // tag counts as pinned; the Dockerfile rule avoids this by looking at the last
-                // path segment only.
-                if (image is not null && (!image.Contains(':', StringComparison.Ordinal) || image.EndsWith(":latest", StringComparison.OrdinalIgnoreCase)))
+                // Only a tag after the last '/' counts, as in the Dockerfile rule, so
+                // "registry:5000/app" with no tag is not pinned.
+                if (image is not null && (!image.Split('/')[^1].Contains(':', StringComparison.Ordinal) || image.EndsWith(":latest", StringComparison.OrdinalIgnoreCase)))
                 {
                     findings.Add(Create("6S-IAC-012", "Container image uses a mutable tag", Severity.Medium, file, text, "kubernetes",
                         $"Container '{containerName}' uses image '{image}' without an immutable tag.", "Pin images by digest or specific version.", "CWE-1104", containerLine));
@@ -637,10 +632,10 @@ public sealed class IacScanner : IScanner
         if (name is "appsettings.json" or ".env" || file.Language == "dotenv")
         {
             // The key must contain one of the listed words and the value at least 6 characters,
-            // e.g. "DbPassword": "hunter2x" matches. This pattern is JSON-shaped, so a KEY=value
-            // line in a .env file does not match it.
-            foreach (Match match in SafeRegex.Create(
-                         "(?im)\"(?<key>[^\"]*(?:password|secret|token|apikey|api_key|connectionstring)[^\"]*)\"\\s*:\\s*\"(?<value>[^\"]{6,})\"")
+            // e.g. "DbPassword": "hunter2x" matches in JSON, and DB_PASSWORD=hunter2x in a .env file.
+            foreach (Match match in SafeRegex.Create(name == "appsettings.json"
+                         ? "(?im)\"(?<key>[^\"]*(?:password|secret|token|apikey|api_key|connectionstring)[^\"]*)\"\\s*:\\s*\"(?<value>[^\"]{6,})\""
+                         : "(?im)^[ \\t]*(?<key>[\\w.\\-]*(?:password|secret|token|apikey|api_key|connectionstring)[\\w.\\-]*)[ \\t]*=[ \\t]*[\"']?(?<value>[^\"'\\s]{6,})")
                          .Matches(text.Text))
             {
                 var value = match.Groups["value"].Value;

@@ -50,7 +50,7 @@ public sealed record ScanRequest
         "**/.git/**", "**/.vs/**", "**/.idea/**", "**/dist/**", "**/build/**", "**/out/**",
         "**/vendor/**", "**/.venv/**", "**/venv/**", "**/__pycache__/**", "**/target/**",
         "**/packages/**", "**/*.min.js", "**/*.min.css", "**/*.map", "**/*.designer.cs",
-        "**/*.g.cs", "**/*.generated.cs"
+        "**/*.g.cs", "**/*.generated.cs", "**/.6source/cache/**"
     };
 }
 

@@ -47,7 +47,8 @@ public static class PolicyEngine
                 $"{findings.Count} findings exceed the limit of {maxFindings}."));
         }
 
-        // newFindings is supplied by the caller and is not derived from result here.
+        // newFindings is supplied by the caller, ignored findings left out, and is not derived
+        // from result here.
         if (policy.MaxNewFindings is { } maxNew && newFindings > maxNew)
         {
             failures.Add(new PolicyFailure("max_new_findings",
@@ -74,11 +75,10 @@ public static class PolicyEngine
             var allowed = new HashSet<string>(policy.AllowedLicenses, StringComparer.OrdinalIgnoreCase);
             foreach (var component in result.Components)
             {
-                // A null licence is skipped. If the allow-list contains UNKNOWN, in any casing, no
-                // component fails this check.
+                // A null licence is skipped. UNKNOWN in the allow-list, in any casing, allows only
+                // components whose licence is UNKNOWN.
                 if (component.License is not null
-                    && !allowed.Contains(component.License)
-                    && !allowed.Contains("UNKNOWN"))
+                    && !allowed.Contains(component.License))
                 {
                     failures.Add(new PolicyFailure("allowed_licenses",
                         $"{component.Name}@{component.Version} uses license {component.License} which is not allow-listed."));

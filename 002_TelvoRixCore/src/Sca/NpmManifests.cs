@@ -75,8 +75,9 @@ internal static class NpmManifests
                     {
                         // Takes the text after the last "node_modules/", so
                         // "node_modules/a/node_modules/@s/b" yields "@s/b"; a key without that
-                        // segment is kept whole because LastIndexOf returns -1.
-                        name = key[(key.LastIndexOf("node_modules/", StringComparison.Ordinal) + "node_modules/".Length)..];
+                        // segment is kept whole.
+                        var at = key.LastIndexOf("node_modules/", StringComparison.Ordinal);
+                        name = at < 0 ? key : key[(at + "node_modules/".Length)..];
                     }
 
                     if (string.IsNullOrWhiteSpace(name))

@@ -165,7 +165,7 @@ public sealed class EngineTests
             matcher.Match(new SourceFile(path, path, code.Length, "csharp"), TextContent.FromText(code, path));
 
         var finding = Assert.Single(Match("src/a.cs", "x();\n  eval(y);"));
-        Assert.Equal((2, 3), (finding.Location.StartLine, finding.Location.StartColumn));
+        Assert.Equal((2, 3, 8), (finding.Location.StartLine, finding.Location.StartColumn, finding.Location.EndColumn));
         Assert.Empty(Match("tests/a.cs", "eval(y);"));
         Assert.Empty(Match("Src/Generated/a.cs", "eval(y);"));
         Assert.Empty(Match("src/a.cs", "// eval(y);"));

@@ -24,6 +24,9 @@ public class PipelineTests
         dir.Write("docker-compose.yml", "services:\n  web:\n    image: nginx:1.25\n    privileged: true\n    volumes:\n      - /var/run/docker.sock:/var/run/docker.sock\n");
         dir.Write("k8s/deploy.yaml", "apiVersion: apps/v1\nkind: Deployment\nspec:\n  template:\n    spec:\n      hostNetwork: true\n      containers:\n        - name: app\n          image: app:latest\n          securityContext:\n            privileged: true\n");
         dir.Write(".github/workflows/ci.yml", "on: pull_request_target\npermissions: write-all\njobs:\n  build:\n    runs-on: ubuntu-latest\n    steps:\n      - uses: actions/checkout@v4\n      - run: echo \"${{ github.event.pull_request.title }}\"\n");
+        dir.Write("web/Dockerfile", "FROM node:20.11\nUSER root\nRUN apt-get update\nUSER node\n");
+        dir.Write("k8s/pod.yaml", "apiVersion: v1\nkind: Pod\nspec:\n  containers:\n    - name: app\n      image: registry.local:5000/app\n");
+        dir.Write(".env", "DB_PASSWORD=Sup3rS3cretValue\n");
 
         var result = await Scan(dir.Path, r => r with { ScanSast = false, ScanSecrets = false, ScanDependencies = false });
 
@@ -36,6 +39,9 @@ public class PipelineTests
         Assert.Contains("6S-IAC-020", rules);
         Assert.Contains("6S-IAC-021", rules);
         Assert.Contains("6S-IAC-023", rules);
+        Assert.DoesNotContain(result.Findings, f => f.RuleId == "6S-IAC-001" && f.Location.File == "web/Dockerfile");
+        Assert.Contains(result.Findings, f => f.RuleId == "6S-IAC-012" && f.Location.File == "k8s/pod.yaml");
+        Assert.Contains(result.Findings, f => f.RuleId == "6S-CFG-001" && f.Location.File == ".env");
     }
 
     [Fact]
@@ -44,13 +50,16 @@ public class PipelineTests
         using var dir = new TempDir();
         dir.Write("Dockerfile", "# 6source-ignore 6S-IAC-001 reason=base image\nFROM alpine:3.20\n");
         dir.Write("web/Dockerfile", "# 6source-ignore 6S-IAC-001 expires=2001-01-01\nFROM alpine:3.20\n");
+        dir.Write("api/Dockerfile", "# 6source-ignore reason=fixture\nFROM alpine:3.20\n");
+        dir.Write("old/Dockerfile", "# 6source-ignore expires=2020-01-01\nFROM alpine:3.20\n");
 
         var result = await Scan(dir.Path, r => r with { ScanSast = false, ScanSecrets = false, ScanDependencies = false });
 
-        var finding = Assert.Single(result.Findings, f => f.RuleId == "6S-IAC-001");
-        Assert.Equal("web/Dockerfile", finding.Location.File);
+        Assert.Equal(["old/Dockerfile", "web/Dockerfile"], result.Findings.Where(f => f.RuleId == "6S-IAC-001").Select(f => f.Location.File).Order());
         Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-001" && d.Message.Contains("base image"));
+        Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-001" && d.Message.Contains("fixture"));
         Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-002" && d.File == "web/Dockerfile");
+        Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-002" && d.File == "old/Dockerfile");
     }
 
     [Fact]
@@ -89,7 +98,7 @@ public class PipelineTests
     {
         using var dir = new TempDir();
         dir.Write("Dockerfile", "FROM alpine:3.20\n");
-        var policy = dir.Write("policy.yml", "fail_on: low\nignore_rules: [6S-IAC-001]\n");
+        var policy = dir.Write("policy.yml", "fail_on: low\nmax_new_findings: 0\nignore_rules: [6S-IAC-001]\n");
         Assert.True((await Scan(dir.Path, r => r with { PolicyPath = policy })).Policy.Passed);
 
         File.WriteAllText(policy, "fail_on: [unclosed\n");

@@ -55,22 +55,23 @@ public class SecretsAndScaTests
     {
         using var dir = new TempDir();
         dir.Write("web/package.json", """{"name":"web","dependencies":{"lodash":"^4.17.20","express":"4.18.2"}}""");
-        dir.Write("web/package-lock.json", """{"lockfileVersion":3,"packages":{"":{"name":"web"},"node_modules/lodash":{"version":"4.17.20","license":"MIT"},"node_modules/gpl-widget":{"version":"1.0.0","license":"GPL-3.0-only"}}}""");
+        dir.Write("web/package-lock.json", """{"lockfileVersion":3,"packages":{"":{"name":"web"},"node_modules/lodash":{"version":"4.17.20","license":"MIT"},"node_modules/gpl-widget":{"version":"1.0.0","license":"GPL-3.0-only"},"node_modules/agpl-widget":{"version":"1.0.0","license":"AGPL-3.0-only"},"libs/some-local-package":{"version":"1.0.0"},"lib/a":{"version":"1.0.0"}}}""");
+        var policy = dir.Write("policy.yml", "allowed_licenses: [MIT, UNKNOWN]\n");
         dir.Write("py/requirements.txt", "requests==2.31.0\n# pinned\nflask>=3.0\n");
         // The project's own name, version and description and a later table are not dependencies.
         dir.Write("svc/pyproject.toml", "[project]\nname = \"demo-service\"\nversion = \"0.1.0\"\ndescription = \"Demo\"\ndependencies = [\n  \"pydantic>=2.5.0\",\n  \"httpx\",\n]\n\n[tool.example]\nprofile = \"strict\"\n");
         dir.Write("app/App.csproj", """<Project Sdk="Microsoft.NET.Sdk"><ItemGroup><PackageReference Include="Newtonsoft.Json" Version="13.0.1" /></ItemGroup></Project>""");
         var advisories = dir.Write("db/advisories.json", """{"advisories":[{"id":"GHSA-test-0001","ecosystem":"NPM","package":"Lodash","affected":"<4.17.21","fixed":"4.17.21","severity":"high","summary":"Prototype pollution","cwe":["CWE-1321"],"references":["https://example.test/advisory"]}]}""");
 
-        var result = await Engine().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanSecrets = false, ScanIac = false, UseCache = false, VulnerabilityDatabasePath = advisories });
+        var result = await Engine().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanSecrets = false, ScanIac = false, UseCache = false, VulnerabilityDatabasePath = advisories, PolicyPath = policy });
 
-        Assert.Equal(["express", "flask", "gpl-widget", "httpx", "lodash", "Newtonsoft.Json", "pydantic", "requests"], result.Components.Select(c => c.Name).Order(StringComparer.OrdinalIgnoreCase));
+        Assert.Equal(["agpl-widget", "express", "flask", "gpl-widget", "httpx", "lib/a", "libs/some-local-package", "lodash", "Newtonsoft.Json", "pydantic", "requests"], result.Components.Select(c => c.Name).Order(StringComparer.OrdinalIgnoreCase));
         Assert.Equal(["httpx", "pydantic"], result.Components.Where(c => c.ManifestPath!.EndsWith("pyproject.toml")).Select(c => c.Name).Order());
         var vulnerable = Assert.Single(result.Findings, f => f.Category == FindingCategory.Dependency);
         Assert.Equal(("6S-SCA-GHSA-test-0001", "lodash", Severity.High), (vulnerable.RuleId, vulnerable.PackageName, vulnerable.Severity));
         Assert.Contains("4.17.21", vulnerable.Remediation);
-        var license = Assert.Single(result.Findings, f => f.Category == FindingCategory.License);
-        Assert.Equal(("6S-LIC-001", "gpl-widget"), (license.RuleId, license.PackageName));
+        Assert.Equal(["6S-LIC-001|agpl-widget", "6S-LIC-001|gpl-widget"], result.Findings.Where(f => f.Category == FindingCategory.License).Select(f => f.RuleId + "|" + f.PackageName).Order());
+        Assert.Equal(["agpl-widget@1.0.0", "gpl-widget@1.0.0"], result.Policy.Failures.Where(f => f.Rule == "allowed_licenses").Select(f => f.Message.Split(' ')[0]).Order());
     }
 
     [Fact]
@@ -90,6 +91,7 @@ public class SecretsAndScaTests
         Assert.Single(first.Findings);
         Assert.Equal(0, first.Statistics.CacheHits);
         Assert.True(second.Statistics.CacheHits > 0);
+        Assert.Equal(first.Statistics.FilesScanned, second.Statistics.FilesScanned);
         Assert.Equal(Shape(first), Shape(second));
         Assert.Equal(0, third.Statistics.CacheHits);
         Assert.Equal(Shape(first), Shape(third));
