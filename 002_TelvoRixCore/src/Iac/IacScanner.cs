@@ -223,13 +223,7 @@ public sealed class IacScanner : IScanner
                 continue;
             }
 
-            // Only the segment after the last '/' is tested, so a registry port such as
-            // "host:5000/app" is not taken for a tag. A digest such as "app@sha256:…" contains a
-            // colon there and passes.
-            var parts = image.Split('/');
-            var tagPart = parts[^1];
-            if (!tagPart.Contains(':', StringComparison.Ordinal)
-                || tagPart.EndsWith(":latest", StringComparison.OrdinalIgnoreCase))
+            if (HasMutableTag(image))
             {
                 var line = text.GetLinePosition(match.Index).Line;
                 findings.Add(Create(
@@ -437,9 +431,7 @@ public sealed class IacScanner : IScanner
                 }
 
                 var image = container.GetString("image");
-                // Only a tag after the last '/' counts, as in the Dockerfile rule, so
-                // "registry:5000/app" with no tag is not pinned.
-                if (image is not null && (!image.Split('/')[^1].Contains(':', StringComparison.Ordinal) || image.EndsWith(":latest", StringComparison.OrdinalIgnoreCase)))
+                if (image is not null && HasMutableTag(image))
                 {
                     findings.Add(Create("6S-IAC-012", "Container image uses a mutable tag", Severity.Medium, file, text, "kubernetes",
                         $"Container '{containerName}' uses image '{image}' without an immutable tag.", "Pin images by digest or specific version.", "CWE-1104", containerLine));
@@ -714,6 +706,18 @@ public sealed class IacScanner : IScanner
     /// Case-insensitive substrings typical of connection strings and storage keys; a value
     /// containing none of them is ignored by the second pass.
     /// </summary>
+    /// <summary>
+    /// Only the segment after the last '/' is tested, so a registry port such as
+    /// "host:5000/app" is not taken for a tag. A digest such as "app@sha256:…" contains a
+    /// colon there and passes.
+    /// </summary>
+    private static bool HasMutableTag(string image)
+    {
+        var tagPart = image.Split('/')[^1];
+        return !tagPart.Contains(':', StringComparison.Ordinal)
+            || tagPart.EndsWith(":latest", StringComparison.OrdinalIgnoreCase);
+    }
+
     private static bool LooksLikeCredentialValue(string value)
     {
         return value.Contains("password=", StringComparison.OrdinalIgnoreCase)

@@ -54,8 +54,8 @@ public static class SuppressionParser
             string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // Only the first token holds rule ids, comma separated; a token like "," yields none
             // and falls back to the wildcard, as does a first token that is an option ("reason=…").
-            int options = parts[0].Contains('=') ? 0 : 1;
-            string[] ruleIds = options == 0 ? [] : parts[0].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            int firstOption = parts[0].Contains('=') ? 0 : 1;
+            string[] ruleIds = firstOption == 0 ? [] : parts[0].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             if (ruleIds.Length == 0)
             {
                 ruleIds = ["*"];
@@ -64,7 +64,7 @@ public static class SuppressionParser
             string? reason = null;
             DateOnly? expires = null;
             var extra = new List<string>();
-            for (int i = options; i < parts.Length; i++)
+            for (int i = firstOption; i < parts.Length; i++)
             {
                 string part = parts[i];
                 if (part.StartsWith("expires=", StringComparison.OrdinalIgnoreCase))
