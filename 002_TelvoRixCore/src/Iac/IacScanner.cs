@@ -703,10 +703,6 @@ public sealed class IacScanner : IScanner
     }
 
     /// <summary>
-    /// Case-insensitive substrings typical of connection strings and storage keys; a value
-    /// containing none of them is ignored by the second pass.
-    /// </summary>
-    /// <summary>
     /// Only the segment after the last '/' is tested, so a registry port such as
     /// "host:5000/app" is not taken for a tag. A digest such as "app@sha256:…" contains a
     /// colon there and passes.
@@ -718,6 +714,10 @@ public sealed class IacScanner : IScanner
             || tagPart.EndsWith(":latest", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// Case-insensitive substrings typical of connection strings and storage keys; a value
+    /// containing none of them is ignored by the second pass.
+    /// </summary>
     private static bool LooksLikeCredentialValue(string value)
     {
         return value.Contains("password=", StringComparison.OrdinalIgnoreCase)
