@@ -1,4 +1,28 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using TelvoRix.Core.Abstractions;
+using TelvoRix.Core.Engine;
+using TelvoRix.Core.Model;
+using TelvoRix.Core.Rules;
+
 namespace TelvoRix.Tests;
+
+/// <summary>Scan engines over the real file system, as the command builds them.</summary>
+public static class TestEngines
+{
+    /// <summary>Rules from the embedded pack, or from a request's rule folder.</summary>
+    public static ScanEngine Yaml() => Create(new YamlRuleProvider(new PhysicalFileSystem()));
+
+    /// <summary>No rules: only the built-in scanners find anything.</summary>
+    public static ScanEngine NoRules() => Create(new EmptyRules());
+
+    public static ScanEngine Create(IRuleProvider rules) => new(rules, new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+
+    private sealed class EmptyRules : IRuleProvider
+    {
+        public Task<RulePack> LoadAsync(string? path, CancellationToken cancellationToken)
+            => Task.FromResult(new RulePack("test", "1.0.0", "test-pack-hash", false, "test", []));
+    }
+}
 
 /// <summary>A temporary folder that is deleted on dispose.</summary>
 public sealed class TempDir : IDisposable

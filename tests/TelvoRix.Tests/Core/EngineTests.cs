@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.Extensions.Logging.Abstractions;
 using TelvoRix.Core.Abstractions;
 using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
@@ -12,14 +11,8 @@ public sealed class EngineTests
     // Split so the fixture itself does not look like a committed key.
     private const string AwsKey = "AKIA" + "Q3EGRN7XKJ2HVZ5T";
 
-    private sealed class EmptyRules : IRuleProvider
-    {
-        public Task<RulePack> LoadAsync(string? path, CancellationToken cancellationToken) =>
-            Task.FromResult(new RulePack("test", "1", "hash", false, "test", []));
-    }
-
     private static Task<ScanResult> ScanAsync(ScanRequest request) =>
-        new ScanEngine(new EmptyRules(), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance).ScanAsync(request);
+        TestEngines.NoRules().ScanAsync(request);
 
     [Fact]
     public async Task GitHistory_FindsSecretAddedThenRemoved()

@@ -1,8 +1,5 @@
-using Microsoft.Extensions.Logging.Abstractions;
 using TelvoRix.Core.Abstractions;
-using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
-using TelvoRix.Core.Rules;
 
 namespace TelvoRix.Tests;
 
@@ -12,7 +9,7 @@ public class PipelineTests
     private static Task<ScanResult> Scan(string path, Func<ScanRequest, ScanRequest>? configure = null)
     {
         var request = new ScanRequest { Paths = [path], UseCache = false };
-        var engine = new ScanEngine(new YamlRuleProvider(new PhysicalFileSystem()), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+        var engine = TestEngines.Yaml();
         return engine.ScanAsync(configure is null ? request : configure(request));
     }
 

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging.Abstractions;
 using TelvoRix.Core.Abstractions;
 using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
@@ -21,7 +20,7 @@ public sealed class RulesTests
         dir.Write("deploy/web.yaml", "apiVersion: apps/v1\nkind: Deployment\nspec:\n  template:\n    spec:\n      containers:\n        - name: web\n          image: web:1.2.3\n          securityContext:\n            runAsUser: 0\n");
         dir.Write("appsettings.json", "{ \"DetailedErrors\": true }\n");
 
-        var engine = new ScanEngine(new YamlRuleProvider(new PhysicalFileSystem()), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+        var engine = TestEngines.Yaml();
         ScanResult result = await engine.ScanAsync(new ScanRequest { Paths = [dir.Path], UseCache = false });
 
         Assert.Equal("embedded", result.RulePack.Source);
@@ -41,7 +40,7 @@ public sealed class RulesTests
         dir.Write("rules/broken.yml", "- id: BROKEN\n  title: [unclosed\n");
         dir.Write("src/a.cs", "var t = TOKEN_1;\n");
 
-        var engine = new ScanEngine(new YamlRuleProvider(new PhysicalFileSystem()), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+        var engine = TestEngines.Yaml();
         ScanResult result = await engine.ScanAsync(new ScanRequest { Paths = [Path.Combine(dir.Path, "src")], RulePackPath = Path.Combine(dir.Path, "rules"), UseCache = false });
 
         Assert.Equal("6S-A-001", Assert.Single(result.Findings).RuleId);

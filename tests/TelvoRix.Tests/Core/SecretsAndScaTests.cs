@@ -1,9 +1,7 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelvoRix.Core.Abstractions;
-using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
-using TelvoRix.Core.Rules;
 using TelvoRix.Core.Sca;
 using TelvoRix.Core.Secrets;
 
@@ -28,14 +26,6 @@ public class SecretsAndScaTests
         ["6S-SEC-010"] = "pypi-" + "AgEIcHlwaS5vcmc" + Fake + "FakeTestToken01",
     };
 
-    private sealed class EmptyRules : IRuleProvider
-    {
-        public Task<RulePack> LoadAsync(string? path, CancellationToken cancellationToken)
-            => Task.FromResult(new RulePack("test", "1.0.0", "test-pack-hash", false, "test", []));
-    }
-
-    private static ScanEngine Engine() => new(new EmptyRules(), new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
-
     [Fact]
     public async Task SecretsScan_FindsProviderKeys_RedactsSnippets_SkipsPlaceholder()
     {
@@ -43,7 +33,7 @@ public class SecretsAndScaTests
         string[] ids = ["6S-SEC-001", "6S-SEC-002", "6S-SEC-005", "6S-SEC-007"];
         dir.Write("src/settings.py", string.Join('\n', ids.Select(id => $"value = \"{Samples[id]}\"")) + "\napi_key = \"your_api_key_0123456789abcdef\"\n");
 
-        var result = await Engine().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanDependencies = false, ScanIac = false, UseCache = false });
+        var result = await TestEngines.NoRules().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanDependencies = false, ScanIac = false, UseCache = false });
 
         Assert.Equal(ids, result.Findings.Select(f => f.RuleId));
         Assert.All(result.Findings, f => Assert.Contains(Redactor.Mask, f.Snippet));
@@ -63,7 +53,7 @@ public class SecretsAndScaTests
         dir.Write("app/App.csproj", """<Project Sdk="Microsoft.NET.Sdk"><ItemGroup><PackageReference Include="Newtonsoft.Json" Version="13.0.1" /></ItemGroup></Project>""");
         var advisories = dir.Write("db/advisories.json", """{"advisories":[{"id":"GHSA-test-0001","ecosystem":"NPM","package":"Lodash","affected":"<4.17.21","fixed":"4.17.21","severity":"high","summary":"Prototype pollution","cwe":["CWE-1321"],"references":["https://example.test/advisory"]}]}""");
 
-        var result = await Engine().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanSecrets = false, ScanIac = false, UseCache = false, VulnerabilityDatabasePath = advisories, PolicyPath = policy });
+        var result = await TestEngines.NoRules().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanSecrets = false, ScanIac = false, UseCache = false, VulnerabilityDatabasePath = advisories, PolicyPath = policy });
 
         Assert.Equal(["agpl-widget", "express", "flask", "gpl-widget", "httpx", "lib/a", "libs/some-local-package", "lodash", "Newtonsoft.Json", "pydantic", "requests"], result.Components.Select(c => c.Name).Order(StringComparer.OrdinalIgnoreCase));
         Assert.Equal(["httpx", "pydantic"], result.Components.Where(c => c.ManifestPath!.EndsWith("pyproject.toml")).Select(c => c.Name).Order());
@@ -83,10 +73,10 @@ public class SecretsAndScaTests
         var request = new ScanRequest { Paths = [dir.Path], ScanDependencies = false, ScanIac = false, UseCache = true };
         static object Shape(ScanResult result) => string.Join(';', result.Findings.Select(f => $"{f.RuleId}|{f.Location}|{f.Snippet}|{f.Fingerprint}"));
 
-        var first = await Engine().ScanAsync(request);
-        var second = await Engine().ScanAsync(request);
+        var first = await TestEngines.NoRules().ScanAsync(request);
+        var second = await TestEngines.NoRules().ScanAsync(request);
         File.WriteAllText(Path.Combine(dir.Path, ".6source", "cache", "scan-cache.json"), "{ not json");
-        var third = await Engine().ScanAsync(request);
+        var third = await TestEngines.NoRules().ScanAsync(request);
 
         Assert.Single(first.Findings);
         Assert.Equal(0, first.Statistics.CacheHits);

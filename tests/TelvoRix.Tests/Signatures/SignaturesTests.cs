@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using Microsoft.Extensions.Logging.Abstractions;
 using TelvoRix.Core.Abstractions;
-using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
 using TelvoRix.Core.Rules;
 using TelvoRix.Signatures;
@@ -70,7 +68,7 @@ public sealed class SignaturesTests
         Environment.SetEnvironmentVariable(SignatureKeys.EnvironmentVariable, PackBuilder.ExportPublicKey(key));
         try
         {
-            var engine = new ScanEngine(provider, new PhysicalFileSystem(), TimeProvider.System, NullLoggerFactory.Instance);
+            var engine = TestEngines.Create(provider);
             ScanResult result = await engine.ScanAsync(new ScanRequest { Paths = [Path.Combine(dir.Path, "app")], RulePackPath = archive, UseCache = false });
 
             Assert.Equal(2, Assert.Single(result.Findings, finding => finding.RuleId == Rule.Id).Location.StartLine);
