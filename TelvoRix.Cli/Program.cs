@@ -73,7 +73,7 @@ public static class Program
     private static async Task<int> BaselineAsync(string path, Dictionary<string, string?> options, ILoggerFactory loggerFactory)
     {
         var fileSystem = new PhysicalFileSystem();
-        var result = await RunScanAsync(path, options.Where(o => o.Key == "--rules").ToDictionary(), fileSystem, loggerFactory);
+        var result = await RunScanAsync(path, options, fileSystem, loggerFactory);
         var target = options.GetValueOrDefault("--out") ?? Path.Combine(ScanRoot(path), ".telvorix-baseline.json");
         TelvoRix.Core.Baseline.Baseline.Save(fileSystem, target, result);
         Console.WriteLine($"Baseline of {result.Findings.Count} finding(s) written to {target}");
