@@ -45,7 +45,7 @@ public sealed class JUnitReportWriter : IReportWriter
                 builder.Append("      <failure type=\"").Append(E(finding.Severity.ToWire())).Append("\" message=\"").Append(E(finding.Title)).Append("\">\n");
                 // The whole details block goes through E, so code in a snippet cannot break the
                 // XML.
-                builder.Append(E(BuildDetails(finding)));
+                builder.Append(E(BuildDetails(finding, options)));
                 builder.Append("\n      </failure>\n");
                 builder.Append("    </testcase>\n");
             }
@@ -66,7 +66,7 @@ public sealed class JUnitReportWriter : IReportWriter
         return Task.CompletedTask;
     }
 
-    private static string BuildDetails(Finding finding)
+    private static string BuildDetails(Finding finding, ReportOptions options)
     {
         var builder = new StringBuilder();
         builder.Append("Rule: ").Append(finding.RuleId).Append('\n');
@@ -78,7 +78,7 @@ public sealed class JUnitReportWriter : IReportWriter
         {
             builder.Append("Message: ").Append(finding.Message).Append('\n');
         }
-        if (!string.IsNullOrWhiteSpace(finding.Snippet))
+        if (options.IncludeSnippets && !string.IsNullOrWhiteSpace(finding.Snippet))
         {
             builder.Append("Snippet: ").Append(finding.Snippet).Append('\n');
         }

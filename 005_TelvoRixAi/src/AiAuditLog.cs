@@ -47,6 +47,7 @@ public sealed class AiAuditLog
     private readonly IFileSystem _fileSystem;
     private readonly TimeProvider _time;
     private readonly string _path;
+    private readonly object _gate = new();
 
     public AiAuditLog(IFileSystem fileSystem, TimeProvider time, string rootDirectory)
     {
@@ -96,20 +97,23 @@ public sealed class AiAuditLog
         }
 
         // Appending is done as read-whole-file, add line, write-whole-file through IFileSystem, so
-        // the cost of each record grows with the log size, and two concurrent writers can lose an
-        // entry.
-        string existing = _fileSystem.FileExists(_path) ? _fileSystem.ReadAllText(_path) : string.Empty;
-        var builder = new StringBuilder(existing.Length + 256);
-        builder.Append(existing);
-        // Repairs a file whose last line lacks its newline, for example after an interrupted
-        // write, so the new entry never gets glued onto a partial line.
-        if (builder.Length > 0 && builder[^1] != '\n')
+        // the cost of each record grows with the log size; the lock keeps two concurrent writers
+        // of this log from losing an entry.
+        lock (_gate)
         {
-            builder.Append('\n');
-        }
+            string existing = _fileSystem.FileExists(_path) ? _fileSystem.ReadAllText(_path) : string.Empty;
+            var builder = new StringBuilder(existing.Length + 256);
+            builder.Append(existing);
+            // Repairs a file whose last line lacks its newline, for example after an interrupted
+            // write, so the new entry never gets glued onto a partial line.
+            if (builder.Length > 0 && builder[^1] != '\n')
+            {
+                builder.Append('\n');
+            }
 
-        builder.Append(JsonSerializer.Serialize(entry, Json)).Append('\n');
-        _fileSystem.WriteAllText(_path, builder.ToString());
+            builder.Append(JsonSerializer.Serialize(entry, Json)).Append('\n');
+            _fileSystem.WriteAllText(_path, builder.ToString());
+        }
     }
 
     public IReadOnlyList<AiAuditEntry> Read()

@@ -55,13 +55,13 @@ public sealed class ScanContext
     public IProgress<ScanProgress>? Progress { get; init; }
 
     /// <summary>
-    /// Per-file text memo, case-insensitive on the server-relative path: scanner 1's
+    /// Per-file text memo, keyed by the exact relative path: scanner 1's
     /// read serves scanners 2..11 with zero disk reads. Text only; oversized and failed
     /// reads are not memoized (the first reader accounts the diagnostic). This is a
     /// time/memory cache beside the persisted ScanCache result cache.
     /// </summary>
     public System.Collections.Concurrent.ConcurrentDictionary<string, TextContent> TextCache { get; } =
-        new(StringComparer.OrdinalIgnoreCase);
+        new(StringComparer.Ordinal);
 
     /// <summary>The files whose <see cref="SourceFile.Language"/> is one of <paramref name="languages"/>.</summary>
     public IReadOnlyList<SourceFile> FilesWithLanguage(params string[] languages)

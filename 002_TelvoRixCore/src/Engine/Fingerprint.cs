@@ -35,6 +35,7 @@ public static class Fingerprint
     public static string Disambiguate(string fingerprint, int occurrence)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(occurrence);
+        if (occurrence == 0) return fingerprint;
         // Hashing the base id again keeps the output shape identical to Compute while making each
         // ordinal distinct.
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(

@@ -71,7 +71,7 @@ public sealed class RuleMatcher
     public IReadOnlyList<ScanDiagnostic> Diagnostics => _diagnostics.ToArray();
 
     /// <summary>Number of rules that survived compilation.</summary>
-    public int RuleCount => _global.Count + _byLanguage.Values.Sum(list => list.Count);
+    public int RuleCount => _global.Count + _byLanguage.Values.SelectMany(list => list).Distinct().Count();
 
     public IReadOnlyList<Finding> Match(SourceFile file, TextContent text)
     {

@@ -85,15 +85,17 @@ public sealed class SastScanner : IScanner
                 {
                     diagnostics.Add(ScanDiagnostic.Warning("6S-SAST-002", $"Cannot scan file: {ex.Message}", file.RelativePath));
                 }
-
-                // Skipped, failed and cached files also fall through to here or return early; only
-                // the early returns skip the count, so progress may stop short of the total.
-                var done = Interlocked.Increment(ref completed);
-                // Reports every 100th file and the last one, e.g. 250 files report at 100 and 200,
-                // plus 250 if reached.
-                if (done % 100 == 0 || done == files.Count)
+                finally
                 {
-                    context.Progress?.Report(new ScanProgress(Id, done, files.Count, file.RelativePath));
+                    // Skipped, failed and cached files are counted here too, including the early
+                    // returns, so progress reaches the total.
+                    var done = Interlocked.Increment(ref completed);
+                    // Reports every 100th file and the last one, e.g. 250 files report at 100 and
+                    // 200, plus 250.
+                    if (done % 100 == 0 || done == files.Count)
+                    {
+                        context.Progress?.Report(new ScanProgress(Id, done, files.Count, file.RelativePath));
+                    }
                 }
 
                 return ValueTask.CompletedTask;

@@ -352,10 +352,11 @@ public sealed class ScanEngine
         var suppressedCount = 0;
         // Suppression expiry is judged against today's UTC date from the injected clock.
         var today = DateOnly.FromDateTime(_timeProvider.GetUtcNow().UtcDateTime);
-        var filesByPath = files.ToDictionary(file => file.RelativePath, StringComparer.OrdinalIgnoreCase);
-        // Paths are matched ignoring case. Findings whose file is not among the scanned files, or
-        // cannot be read, are kept unsuppressed.
-        foreach (var group in findings.GroupBy(finding => finding.Location.File, StringComparer.OrdinalIgnoreCase))
+        var filesByPath = files.ToDictionary(file => file.RelativePath, StringComparer.Ordinal);
+        // Paths are matched exactly, so files whose names differ only in case keep their own
+        // suppressions. Findings whose file is not among the scanned files, or cannot be read,
+        // are kept unsuppressed.
+        foreach (var group in findings.GroupBy(finding => finding.Location.File, StringComparer.Ordinal))
         {
             if (!filesByPath.TryGetValue(group.Key, out var file))
             {

@@ -44,8 +44,7 @@ public sealed class IacScanner : IScanner
                 try
                 {
                     // A null result means the file was not read as text (for example, it exceeded
-                    // MaxFileSizeBytes), and it is skipped silently. That early return also skips
-                    // the progress counter for this file.
+                    // MaxFileSizeBytes), and it is skipped silently; it is still counted below.
                     var text = TextContent.TryRead(context.FileSystem, file.AbsolutePath, file.RelativePath, context.Request.MaxFileSizeBytes);
                     if (text is null)
                     {
@@ -64,13 +63,15 @@ public sealed class IacScanner : IScanner
                         $"IaC scan failed: {exception.Message}",
                         file.RelativePath));
                 }
-
-                var done = Interlocked.Increment(ref completed);
-                // Progress is reported every 25 files and on the last one. Because skipped files
-                // are not counted, the final report can be missed when any file returns early.
-                if (done % 25 == 0 || done == candidates.Count)
+                finally
                 {
-                    context.Progress?.Report(new ScanProgress("iac", done, candidates.Count, file.RelativePath));
+                    var done = Interlocked.Increment(ref completed);
+                    // Progress is reported every 25 files and on the last one; skipped files are
+                    // counted too, so the final report is always sent.
+                    if (done % 25 == 0 || done == candidates.Count)
+                    {
+                        context.Progress?.Report(new ScanProgress("iac", done, candidates.Count, file.RelativePath));
+                    }
                 }
 
                 return ValueTask.CompletedTask;
@@ -399,16 +400,15 @@ public sealed class IacScanner : IScanner
             var podSpec = map.GetMap("spec")?.GetMap("template")?.GetMap("spec")
                           ?? map.GetMap("spec");
             var containers = podSpec?.GetMapList("containers") ?? Array.Empty<YamlMap>();
-            // FindLine searches the whole file, not this document, so with several documents of
-            // the same kind every finding points at the first occurrence. Container lines behave
-            // the same way by name.
-            var line = FindLine(text, kind);
+            // FindLine searches from this document's start, so with several documents of the same
+            // kind each finding points at its own document. Container lines behave the same way.
+            var line = FindLine(text, kind, documentOffset);
 
             foreach (var container in containers)
             {
                 var containerName = container.GetString("name") ?? kind;
                 var security = container.GetMap("securityContext");
-                var containerLine = FindLine(text, containerName);
+                var containerLine = FindLine(text, containerName, documentOffset);
 
                 if (security?.GetBool("privileged") == true)
                 {
@@ -472,7 +472,7 @@ public sealed class IacScanner : IScanner
         RegexOptions.IgnoreCase);
 
     private static readonly Regex TfOpenPort = SafeRegex.Create(
-        @"(?:from_port|port)\s*=\s*22\b",
+        @"\b(?:from_port|port)\s*=\s*22\b",
         RegexOptions.IgnoreCase);
 
     private static IEnumerable<Finding> ScanTerraform(SourceFile file, TextContent text)
@@ -515,7 +515,7 @@ public sealed class IacScanner : IScanner
     // ------------------------------------------------------------------
 
     private static readonly Regex UnpinnedAction = SafeRegex.Create(
-        @"^\s*-?\s*uses:\s*(?<action>[^@\s]+)@(?<ref>[^\s#]+)",
+        @"^\s*-?\s*uses:\s*[""']?(?<action>[^@\s""']+)@(?<ref>[^\s#""']+)",
         RegexOptions.Multiline);
 
     private static readonly Regex EventInterpolation = SafeRegex.Create(
@@ -527,7 +527,9 @@ public sealed class IacScanner : IScanner
         var findings = new List<Finding>();
         var document = YamlMap.FromText(text.Text, out _);
         var on = document?.GetMap("on");
-        if (on is not null && on.Has("pull_request_target"))
+        if (on is not null && on.Has("pull_request_target")
+            || document?.GetString("on") == "pull_request_target"
+            || document?.GetStringList("on").Contains("pull_request_target") == true)
         {
             // Both spacing variants of the expression are matched literally; other whitespace
             // inside "${{ }}" is not recognised and falls back to the Medium finding.
@@ -750,11 +752,11 @@ public sealed class IacScanner : IScanner
         };
     }
 
-    private static int FindLine(TextContent text, string token)
+    private static int FindLine(TextContent text, string token, int start = 0)
     {
-        // Returns the first case-insensitive occurrence anywhere in the file, or line 1 when the
-        // token is absent, so the result is approximate for repeated tokens.
-        var index = text.Text.IndexOf(token, StringComparison.OrdinalIgnoreCase);
+        // Returns the first case-insensitive occurrence from start on, or line 1 when the token is
+        // absent there, so the result is approximate for repeated tokens.
+        var index = text.Text.IndexOf(token, start, StringComparison.OrdinalIgnoreCase);
         return index < 0 ? 1 : text.GetLinePosition(index).Line;
     }
 

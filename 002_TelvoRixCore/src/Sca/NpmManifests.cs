@@ -149,7 +149,7 @@ internal static class NpmManifests
     }
 
     private static readonly Regex YarnEntry = SafeRegex.Create(
-        "^\"?(?<name>@?[^\\s:\"']+?)@[^\\s:\"']*\"?:\\s*$", RegexOptions.Multiline);
+        "^\"?(?<name>@?[^\\s:\"']+?)@.*:\\s*$", RegexOptions.Multiline);
     private static readonly Regex YarnVersion = SafeRegex.Create(
         "^\\s+version:?\\s+\"?(?<version>[^\"\\s]+)\"?\\s*$", RegexOptions.Multiline);
     private static readonly Regex PnpmEntry = SafeRegex.Create(

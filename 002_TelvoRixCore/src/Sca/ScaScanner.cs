@@ -57,11 +57,13 @@ public sealed class ScaScanner : IScanner
             {
                 diagnostics.Add(ScanDiagnostic.Warning("6S-SCA-ERR", "Dependency parsing failed: " + exception.Message, file.RelativePath));
             }
-
-            var done = Interlocked.Increment(ref completed);
-            if (done % 25 == 0 || done == manifests.Count)
+            finally
             {
-                context.Progress?.Report(new ScanProgress("dependencies", done, manifests.Count, file.RelativePath));
+                var done = Interlocked.Increment(ref completed);
+                if (done % 25 == 0 || done == manifests.Count)
+                {
+                    context.Progress?.Report(new ScanProgress("dependencies", done, manifests.Count, file.RelativePath));
+                }
             }
             return ValueTask.CompletedTask;
         }).ConfigureAwait(false);
@@ -204,7 +206,7 @@ public sealed class ScaScanner : IScanner
             Tags = ["license", component.Ecosystem],
             PackageName = component.Name,
             PackageVersion = component.Version,
-            Fingerprint = Fingerprint.Compute("6S-LIC-001", path, component.Purl + "|" + component.License)
+            Fingerprint = Fingerprint.Compute(copyleft.Count > 0 ? "6S-LIC-001" : "6S-LIC-002", path, component.Purl + "|" + component.License)
         };
     }
 }

@@ -201,7 +201,7 @@ public sealed class VersionRange
 
     private static PackageVersion CaretUpperBound(PackageVersion version)
     {
-        var parts = version.ToString().TrimStart(['v', 'V']).Split('.');
+        var parts = version.ToString().TrimStart(['v', 'V']).Split('-', '+')[0].Split('.');
         var major = ParsePart(parts, 0);
         var minor = ParsePart(parts, 1);
         var patch = ParsePart(parts, 2);
@@ -221,7 +221,7 @@ public sealed class VersionRange
 
     private static PackageVersion NextMinor(PackageVersion version)
     {
-        var parts = version.ToString().TrimStart(['v', 'V']).Split('.');
+        var parts = version.ToString().TrimStart(['v', 'V']).Split('-', '+')[0].Split('.');
         var major = parts.Length > 0 && int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) ? m : 0;
         var minor = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var min) ? min : 0;
         return PackageVersion.Parse($"{major}.{minor + 1}.0");

@@ -172,7 +172,5 @@ public static class PackBuilder
     /// <summary>
     /// Exports the public half of a signing key as a PEM document.
     /// </summary>
-    public static string ExportPublicKey(ECDsa key) => key.ExportPkcs8PrivateKeyPem() is null
-        ? string.Empty
-        : key.ExportSubjectPublicKeyInfoPem();
+    public static string ExportPublicKey(ECDsa key) => key.ExportSubjectPublicKeyInfoPem();
 }

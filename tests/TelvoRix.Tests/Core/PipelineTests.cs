@@ -33,6 +33,7 @@ public class PipelineTests
         Assert.Contains("6S-IAC-008", rules);
         Assert.Contains("6S-IAC-009", rules);
         Assert.Contains("6S-IAC-014", rules);
+        Assert.Contains("6S-IAC-019", rules);
         Assert.Contains("6S-IAC-020", rules);
         Assert.Contains("6S-IAC-021", rules);
         Assert.Contains("6S-IAC-023", rules);
@@ -49,10 +50,13 @@ public class PipelineTests
         dir.Write("web/Dockerfile", "# 6source-ignore 6S-IAC-001 expires=2001-01-01\nFROM alpine:3.20\n");
         dir.Write("api/Dockerfile", "# 6source-ignore reason=fixture\nFROM alpine:3.20\n");
         dir.Write("old/Dockerfile", "# 6source-ignore expires=2020-01-01\nFROM alpine:3.20\n");
+        dir.Write("src/a.js", "eval(a);\n");
+        dir.Write("Src/a.js", "// 6source-ignore\neval(b);\n");
 
-        var result = await Scan(dir.Path, r => r with { ScanSast = false, ScanSecrets = false, ScanDependencies = false });
+        var result = await Scan(dir.Path, r => r with { ScanSecrets = false, ScanDependencies = false });
 
         Assert.Equal(["old/Dockerfile", "web/Dockerfile"], result.Findings.Where(f => f.RuleId == "6S-IAC-001").Select(f => f.Location.File).Order());
+        Assert.Equal(["src/a.js"], result.Findings.Where(f => f.RuleId == "6S-JS-001").Select(f => f.Location.File));
         Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-001" && d.Message.Contains("base image"));
         Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-001" && d.Message.Contains("fixture"));
         Assert.Contains(result.Diagnostics, d => d.Code == "6S-SUP-002" && d.File == "web/Dockerfile");

@@ -47,6 +47,7 @@ public class SecretsAndScaTests
         dir.Write("web/package.json", """{"name":"web","dependencies":{"lodash":"^4.17.20","express":"4.18.2"}}""");
         dir.Write("web/package-lock.json", """{"lockfileVersion":3,"packages":{"":{"name":"web"},"node_modules/lodash":{"version":"4.17.20","license":"MIT"},"node_modules/gpl-widget":{"version":"1.0.0","license":"GPL-3.0-only"},"node_modules/agpl-widget":{"version":"1.0.0","license":"AGPL-3.0-only"},"libs/some-local-package":{"version":"1.0.0"},"lib/a":{"version":"1.0.0"}}}""");
         var policy = dir.Write("policy.yml", "allowed_licenses: [MIT, UNKNOWN]\n");
+        dir.Write("ui/yarn.lock", "__metadata:\n  version: 6\n\n\"left-pad@npm:^1.2.0, left-pad@npm:^1.3.0\":\n  version: 1.3.0\n");
         dir.Write("py/requirements.txt", "requests==2.31.0\n# pinned\nflask>=3.0\n");
         // The project's own name, version and description and a later table are not dependencies.
         dir.Write("svc/pyproject.toml", "[project]\nname = \"demo-service\"\nversion = \"0.1.0\"\ndescription = \"Demo\"\ndependencies = [\n  \"pydantic>=2.5.0\",\n  \"httpx\",\n]\n\n[tool.example]\nprofile = \"strict\"\n");
@@ -55,7 +56,7 @@ public class SecretsAndScaTests
 
         var result = await TestEngines.NoRules().ScanAsync(new ScanRequest { Paths = [dir.Path], ScanSast = false, ScanSecrets = false, ScanIac = false, UseCache = false, VulnerabilityDatabasePath = advisories, PolicyPath = policy });
 
-        Assert.Equal(["agpl-widget", "express", "flask", "gpl-widget", "httpx", "lib/a", "libs/some-local-package", "lodash", "Newtonsoft.Json", "pydantic", "requests"], result.Components.Select(c => c.Name).Order(StringComparer.OrdinalIgnoreCase));
+        Assert.Equal(["agpl-widget", "express", "flask", "gpl-widget", "httpx", "left-pad", "lib/a", "libs/some-local-package", "lodash", "Newtonsoft.Json", "pydantic", "requests"], result.Components.Select(c => c.Name).Order(StringComparer.OrdinalIgnoreCase));
         Assert.Equal(["httpx", "pydantic"], result.Components.Where(c => c.ManifestPath!.EndsWith("pyproject.toml")).Select(c => c.Name).Order());
         var vulnerable = Assert.Single(result.Findings, f => f.Category == FindingCategory.Dependency);
         Assert.Equal(("6S-SCA-GHSA-test-0001", "lodash", Severity.High), (vulnerable.RuleId, vulnerable.PackageName, vulnerable.Severity));

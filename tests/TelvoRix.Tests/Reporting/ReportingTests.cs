@@ -116,6 +116,17 @@ public class ReportingTests
     }
 
     [Fact]
+    public async Task SnippetsOff_NoFormatWritesTheSnippet()
+    {
+        foreach (var format in ReportWriterRegistry.CreateDefault().Formats)
+        {
+            using var stream = new MemoryStream();
+            await ReportWriterRegistry.CreateDefault().Get(format).WriteAsync(Result(F("R-1", Severity.High, "t", "a.cs")), new ReportOptions { IncludeSnippets = false }, stream, CancellationToken.None);
+            Assert.DoesNotContain("SELECT", Encoding.UTF8.GetString(stream.ToArray()));
+        }
+    }
+
+    [Fact]
     public async Task Deterministic_WritesSameBytesTwice_WallClockUsesGeneratedAt()
     {
         var result = Result(F("R-1", Severity.Low, "t", "a.cs"));
