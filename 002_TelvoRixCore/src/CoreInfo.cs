@@ -25,9 +25,9 @@ public static class CoreInfo
     /// <summary>Returns the version with any +build metadata stripped (e.g. "1.0.1-rc.1+build.20").</summary>
     private static string ResolveVersion()
     {
-        System.Reflection.Assembly asm = typeof(CoreInfo).Assembly;
+        Assembly assembly = typeof(CoreInfo).Assembly;
 
-        var infoAttr = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
+        var infoAttr = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
         if (!string.IsNullOrWhiteSpace(infoAttr?.InformationalVersion))
         {
             string full = infoAttr.InformationalVersion!;
@@ -39,6 +39,6 @@ public static class CoreInfo
 
         // Without an informational version, the assembly version is cut to three fields, and
         // "0.0.0" is used when even that is absent.
-        return asm.GetName().Version?.ToString(3) ?? "0.0.0";
+        return assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 }
