@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -39,7 +40,7 @@ public static class Fingerprint
         // Hashing the base id again keeps the output shape identical to Compute while making each
         // ordinal distinct.
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(
-            fingerprint + "\u001f#" + occurrence.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            fingerprint + "\u001f#" + occurrence.ToString(CultureInfo.InvariantCulture)));
         return "fp-" + Convert.ToHexString(hash.AsSpan(0, 8)).ToLowerInvariant();
     }
 

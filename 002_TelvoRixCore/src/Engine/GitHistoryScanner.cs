@@ -54,7 +54,7 @@ public sealed class GitHistoryScanner : IScanner
         // Patterns whose regex fails to compile are dropped rather than failing the whole history
         // scan.
         var patterns = SecretPatterns.All
-            .Select(pattern => (pattern, regex: SafeRegex.TryCreate(pattern.Regex, System.Text.RegularExpressions.RegexOptions.CultureInvariant, out var compiled, out _) ? compiled : null))
+            .Select(pattern => (pattern, regex: SafeRegex.TryCreate(pattern.Regex, RegexOptions.CultureInvariant, out var compiled, out _) ? compiled : null))
             .Where(entry => entry.regex is not null)
             .ToList();
 
