@@ -151,9 +151,9 @@ public sealed class ScanEngine
     {
         return [
             new SastScanner(loggerFactory),
-            new Secrets.SecretsScanner(loggerFactory),
-            new Sca.ScaScanner(loggerFactory),
-            new Iac.IacScanner(loggerFactory),
+            new SecretsScanner(loggerFactory),
+            new ScaScanner(loggerFactory),
+            new IacScanner(loggerFactory),
             new GitHistoryScanner(loggerFactory)
         ];
     }
