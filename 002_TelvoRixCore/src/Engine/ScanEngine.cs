@@ -107,13 +107,13 @@ public sealed class ScanEngine
         var processed = AssignUniqueFingerprints(Deduplicate(findings));
 
         // Text already read by scanners is reused through TextCache, so files are not read again.
-        var (suppressedAfter, suppressedCount) = ApplySuppressions(processed, files, request, diagnostics, scanContext.TextCache);
+        var (unsuppressed, suppressedCount) = ApplySuppressions(processed, files, request, diagnostics, scanContext.TextCache);
         if (suppressedCount > 0)
         {
             diagnostics.Add(ScanDiagnostic.Info("6S-SUP-000", $"{suppressedCount} finding(s) suppressed inline."));
         }
 
-        var (visible, baselineSuppressed) = ApplyBaseline(suppressedAfter, request);
+        var (visible, baselineSuppressed) = ApplyBaseline(unsuppressed, request);
         if (baselineSuppressed > 0)
         {
             diagnostics.Add(ScanDiagnostic.Info("6S-BASE-000", $"{baselineSuppressed} finding(s) accepted by the baseline."));
@@ -141,10 +141,9 @@ public sealed class ScanEngine
         var policy = EvaluatePolicy(request, rootPath, result, visible.Count, diagnostics);
         // Diagnostics are ordered by severity and then by code, so the output is deterministic.
         // Within the same severity and code, insertion order is kept.
-        var final = result with { Policy = policy, Diagnostics = [.. diagnostics
+        return result with { Policy = policy, Diagnostics = [.. diagnostics
             .OrderBy(d => d.Severity)
             .ThenBy(d => d.Code, StringComparer.Ordinal)] };
-        return final;
     }
 
     private static IReadOnlyList<IScanner> CreateDefaultScannersFor(ILoggerFactory loggerFactory)
