@@ -48,7 +48,7 @@ public sealed class FileEnumerator
     private const int MaxFiles = 250_000;
     private const int MaxDepth = 64;
     private const int MaxExcludedDepth = 32;
-    private const int DefaultMaxExcludedCount = 50_000;
+    internal const int DefaultMaxExcludedCount = 50_000;
 
     private readonly IFileSystem _fileSystem;
     private readonly int _maxExcludedCount;

@@ -44,7 +44,7 @@ public sealed class ScanEngine
         var rootPath = ResolveRoot(request);
 
         progress?.Report(new ScanProgress("enumerate", 0, 1));
-        var enumeration = new FileEnumerator(_fileSystem, 50000).Enumerate(request, cancellationToken);
+        var enumeration = new FileEnumerator(_fileSystem, FileEnumerator.DefaultMaxExcludedCount).Enumerate(request, cancellationToken);
         diagnostics.AddRange(enumeration.Diagnostics);
 
         var files = enumeration.Files;
@@ -241,7 +241,7 @@ public sealed class ScanEngine
 
     private string ResolveCachePath(string rootPath, string? cacheDirectory)
     {
-        var directory = string.IsNullOrWhiteSpace(cacheDirectory) ? Path.Combine(rootPath, ".6source", "cache") : cacheDirectory!;
+        var directory = string.IsNullOrWhiteSpace(cacheDirectory) ? Path.Combine(rootPath, CoreInfo.ConfigDirectory, "cache") : cacheDirectory!;
         return Path.Combine(directory, "scan-cache.json");
     }
 
@@ -465,7 +465,7 @@ public sealed class ScanEngine
         {
             // With no explicit policy, .6source/policy.yml under the root is used if it exists.
             // Otherwise the policy is not evaluated.
-            var candidate = Path.Combine(rootPath, ".6source", "policy.yml");
+            var candidate = Path.Combine(rootPath, CoreInfo.ConfigDirectory, "policy.yml");
             if (_fileSystem.FileExists(candidate))
             {
                 policyPath = candidate;
