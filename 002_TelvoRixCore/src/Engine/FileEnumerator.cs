@@ -92,9 +92,9 @@ public sealed class FileEnumerator
             if (_fileSystem.FileExists(root))
             {
                 // A single-file target deserves the same exclusion semantics as a directory walk.
-                var lone = Path.GetFileName(root);
-                if (excludes.IsMatch(lone) || !includes.IsMatch(lone)) exclusions.AddFile();
-                else AddFile(root, lone, request, files, seen, ref skipped);
+                var fileName = Path.GetFileName(root);
+                if (excludes.IsMatch(fileName) || !includes.IsMatch(fileName)) exclusions.AddFile();
+                else AddFile(root, fileName, request, files, seen, ref skipped);
                 continue;
             }
 

@@ -70,16 +70,16 @@ public sealed class SastScanner : IScanner
                         }
                     }
 
-                    var local = matcher.Match(file, text);
-                    foreach (var finding in local) findings.Add(finding);
+                    var fileFindings = matcher.Match(file, text);
+                    foreach (var finding in fileFindings) findings.Add(finding);
 
                     // Text is kept only for files with findings, so later steps can read snippets
                     // without holding every file in memory.
-                    if (local.Count > 0) context.TextCache[file.RelativePath] = text;
+                    if (fileFindings.Count > 0) context.TextCache[file.RelativePath] = text;
 
                     // hash is non-null here whenever cache is, since both were set in the same
                     // branch above.
-                    cache?.Set(Id, file.RelativePath, hash!, context.RulePack.Hash, local);
+                    cache?.Set(Id, file.RelativePath, hash!, context.RulePack.Hash, fileFindings);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
