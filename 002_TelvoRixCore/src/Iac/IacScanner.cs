@@ -184,7 +184,7 @@ public sealed class IacScanner : IScanner
     private static IEnumerable<Finding> ScanDockerfile(SourceFile file, TextContent text)
     {
         var findings = new List<Finding>();
-        var hasNonRootUser = false;
+        var hasUserLine = false;
         var runsAsRoot = false;
 
         // Both USER and FROM matching is multiline and case-insensitive, so instructions anywhere
@@ -193,13 +193,13 @@ public sealed class IacScanner : IScanner
         {
             // The flag is set by any USER line, including "USER root". runsAsRoot then catches
             // explicit root ("root", "0" or "0:<group>"); the last USER line decides.
-            hasNonRootUser = true;
+            hasUserLine = true;
             var user = match.Groups["user"].Value;
             runsAsRoot = user == "root" || user == "0" || user.StartsWith("0:", StringComparison.Ordinal);
         }
 
         // Reported on line 1 because there is no single offending line when USER is absent.
-        if (!hasNonRootUser || runsAsRoot)
+        if (!hasUserLine || runsAsRoot)
         {
             findings.Add(Create(
                 "6S-IAC-001",
