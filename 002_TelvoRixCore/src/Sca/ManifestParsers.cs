@@ -83,15 +83,15 @@ internal static class PythonManifests
                 var name = parts[0].Trim();
                 // The "python" key is the interpreter constraint, not a package.
                 if (name.Length == 0 || name.Equals("python", StringComparison.OrdinalIgnoreCase)) continue;
-                var raw2 = parts[1].Trim().Trim('"', '\'');
+                var versionText = parts[1].Trim().Trim('"', '\'');
                 // An inline table such as { version = "^1.2", extras = [...] } gives its version
                 // key; a table with only git or path keys falls back to "0.0.0".
-                if (raw2.StartsWith('{'))
+                if (versionText.StartsWith('{'))
                 {
-                    var version = Regex.Match(raw2, "version\\s*=\\s*\"([^\"]+)\"");
-                    raw2 = version.Success ? version.Groups[1].Value : "0.0.0";
+                    var version = Regex.Match(versionText, "version\\s*=\\s*\"([^\"]+)\"");
+                    versionText = version.Success ? version.Groups[1].Value : "0.0.0";
                 }
-                components.Add(new DependencyComponent { Name = name, Version = ManifestUtil.CleanVersion(raw2), Ecosystem = "pypi", IsDirect = true, ManifestPath = relativePath });
+                components.Add(new DependencyComponent { Name = name, Version = ManifestUtil.CleanVersion(versionText), Ecosystem = "pypi", IsDirect = true, ManifestPath = relativePath });
                 continue;
             }
             if (line.StartsWith("dependencies", StringComparison.OrdinalIgnoreCase) && line.Contains('[', StringComparison.Ordinal))

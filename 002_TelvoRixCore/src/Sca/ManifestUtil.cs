@@ -28,8 +28,8 @@ internal static class ManifestUtil
         var value = raw.Trim().Trim('"', '\'', '^', '~', '=', ' ', '\t');
         // Keeps only the lower bound of a range: ">=1.0.0 <2" becomes ">=1.0.0" and then "1.0.0"
         // after the next trim.
-        var firstToken = value.Split([' ', ',', '|'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-        value = firstToken.Length > 0 ? firstToken[0] : value;
+        var tokens = value.Split([' ', ',', '|'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        value = tokens.Length > 0 ? tokens[0] : value;
         value = value.TrimStart('>', '<', '=');
         var dash = value.IndexOf('-', StringComparison.Ordinal);
         // A dash is cut only when the value has no dot, so "1.0.0-beta" keeps its suffix while

@@ -222,8 +222,8 @@ public sealed class VersionRange
     private static PackageVersion NextMinor(PackageVersion version)
     {
         var parts = version.ToString().TrimStart(['v', 'V']).Split('-', '+')[0].Split('.');
-        var major = parts.Length > 0 && int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) ? m : 0;
-        var minor = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var min) ? min : 0;
+        var major = parts.Length > 0 && int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMajor) ? parsedMajor : 0;
+        var minor = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMinor) ? parsedMinor : 0;
         return PackageVersion.Parse($"{major}.{minor + 1}.0");
     }
 }
