@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using TelvoRix.Core.Engine;
 
 namespace TelvoRix.Core.Secrets;
@@ -41,7 +42,7 @@ public static class Redactor
         {
             // Patterns that fail to compile are skipped, so redaction continues with the remaining
             // patterns.
-            if (SafeRegex.TryCreate(pattern.Regex, System.Text.RegularExpressions.RegexOptions.CultureInvariant, out var regex, out _) && regex is not null)
+            if (SafeRegex.TryCreate(pattern.Regex, RegexOptions.CultureInvariant, out var regex, out _) && regex is not null)
             {
                 // Each pattern runs on the output of the previous one, so already masked text is
                 // scanned again by later patterns.
