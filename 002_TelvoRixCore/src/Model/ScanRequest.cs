@@ -15,36 +15,36 @@ public sealed record ScanRequest
     /// <summary>
     /// 4 * 1024 * 1024 gives 4194304 bytes, which is 4 MiB.
     /// </summary>
-    public Int64 MaxFileSizeBytes { get; init; } = 4 * 1024 * 1024;
+    public long MaxFileSizeBytes { get; init; } = 4 * 1024 * 1024;
     /// <summary>
     /// At least 1 even if the processor count comes back lower.
     /// </summary>
-    public Int32 Jobs { get; init; } = Math.Max(1, Environment.ProcessorCount);
-    public Boolean Offline { get; init; } = true;
-    public Boolean UseCache { get; init; } = true;
-    public String? CacheDirectory { get; init; }
-    public String? BaselinePath { get; init; }
-    public String? DiffReference { get; init; }
-    public String? PolicyPath { get; init; }
-    public String? RulePackPath { get; init; }
-    public String? VulnerabilityDatabasePath { get; init; }
-    public Boolean ScanSast { get; init; } = true;
-    public Boolean ScanSecrets { get; init; } = true;
-    public Boolean ScanDependencies { get; init; } = true;
-    public Boolean ScanIac { get; init; } = true;
-    public Boolean ScanGitHistory { get; init; }
+    public int Jobs { get; init; } = Math.Max(1, Environment.ProcessorCount);
+    public bool Offline { get; init; } = true;
+    public bool UseCache { get; init; } = true;
+    public string? CacheDirectory { get; init; }
+    public string? BaselinePath { get; init; }
+    public string? DiffReference { get; init; }
+    public string? PolicyPath { get; init; }
+    public string? RulePackPath { get; init; }
+    public string? VulnerabilityDatabasePath { get; init; }
+    public bool ScanSast { get; init; } = true;
+    public bool ScanSecrets { get; init; } = true;
+    public bool ScanDependencies { get; init; } = true;
+    public bool ScanIac { get; init; } = true;
+    public bool ScanGitHistory { get; init; }
     /// <summary>
     /// Read together with ScanGitHistory, which is off by default.
     /// </summary>
-    public Int32 MaxCommits { get; init; } = 200;
-    public Boolean EnableAi { get; init; }
-    public String? AiProvider { get; init; }
-    public Int32 MaxConcurrentScanners { get; init; } = 4;
+    public int MaxCommits { get; init; } = 200;
+    public bool EnableAi { get; init; }
+    public string? AiProvider { get; init; }
+    public int MaxConcurrentScanners { get; init; } = 4;
 
     /// <summary>
     /// Shared instance, used as the default for every request.
     /// </summary>
-    public static IReadOnlyList<String> DefaultExcludes { get; } = new[]
+    public static IReadOnlyList<string> DefaultExcludes { get; } = new[]
     {
         "**/bin/**", "**/obj/**", "**/artifacts/**", "**/TestResults/**", "**/node_modules/**",
         "**/.git/**", "**/.vs/**", "**/.idea/**", "**/dist/**", "**/build/**", "**/out/**",
@@ -54,11 +54,11 @@ public sealed record ScanRequest
     };
 }
 
-public sealed record ScanProgress(String Stage, Int32 Completed, Int32 Total, String? CurrentFile = null)
+public sealed record ScanProgress(string Stage, int Completed, int Total, string? CurrentFile = null)
 {
     /// <summary>
     /// Returns 0 when Total is zero or negative, which avoids division by zero, and clamps to 0..1,
     /// so 7 of 4 gives 1 and 3 of 4 gives 0.75.
     /// </summary>
-    public Double Fraction => Total <= 0 ? 0 : Math.Clamp(Completed / (Double)Total, 0, 1);
+    public double Fraction => Total <= 0 ? 0 : Math.Clamp(Completed / (double)Total, 0, 1);
 }
