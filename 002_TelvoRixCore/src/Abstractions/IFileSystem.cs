@@ -19,7 +19,7 @@ public interface IFileSystem
 
     string ReadAllText(string path);
 
-    System.IO.Stream OpenRead(string path);
+    Stream OpenRead(string path);
 
     void CreateDirectory(string path);
 

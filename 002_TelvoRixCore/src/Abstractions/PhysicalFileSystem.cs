@@ -6,52 +6,52 @@ namespace TelvoRix.Core.Abstractions;
 /// </summary>
 public sealed class PhysicalFileSystem : IFileSystem
 {
-    public bool FileExists(string path) => System.IO.File.Exists(path);
+    public bool FileExists(string path) => File.Exists(path);
 
-    public bool DirectoryExists(string path) => System.IO.Directory.Exists(path);
+    public bool DirectoryExists(string path) => Directory.Exists(path);
 
     /// <summary>
     /// Non-recursive, skips reparse points and silently drops entries it cannot access, so a
     /// caller's walk never follows links or fails on one denied folder.
     /// </summary>
     public IEnumerable<string> EnumerateFiles(string path) =>
-        System.IO.Directory.EnumerateFiles(path, "*", new System.IO.EnumerationOptions
+        Directory.EnumerateFiles(path, "*", new EnumerationOptions
         {
             RecurseSubdirectories = false,
             IgnoreInaccessible = true,
-            AttributesToSkip = System.IO.FileAttributes.ReparsePoint,
+            AttributesToSkip = FileAttributes.ReparsePoint,
             ReturnSpecialDirectories = false,
         });
 
     public IEnumerable<string> EnumerateDirectories(string path) =>
-        System.IO.Directory.EnumerateDirectories(path, "*", new System.IO.EnumerationOptions
+        Directory.EnumerateDirectories(path, "*", new EnumerationOptions
         {
             RecurseSubdirectories = false,
             IgnoreInaccessible = true,
-            AttributesToSkip = System.IO.FileAttributes.ReparsePoint,
+            AttributesToSkip = FileAttributes.ReparsePoint,
             ReturnSpecialDirectories = false,
         });
 
     /// <summary>
     /// FileInfo reports Length lazily, so a missing file throws here rather than returning zero.
     /// </summary>
-    public long GetFileSize(string path) => new System.IO.FileInfo(path).Length;
+    public long GetFileSize(string path) => new FileInfo(path).Length;
 
-    public DateTimeOffset GetLastWriteTimeUtc(string path) => new System.IO.FileInfo(path).LastWriteTimeUtc;
+    public DateTimeOffset GetLastWriteTimeUtc(string path) => new FileInfo(path).LastWriteTimeUtc;
 
-    public string GetFullPath(string path) => System.IO.Path.GetFullPath(path);
+    public string GetFullPath(string path) => Path.GetFullPath(path);
 
-    public string ReadAllText(string path) => System.IO.File.ReadAllText(path);
+    public string ReadAllText(string path) => File.ReadAllText(path);
 
-    public System.IO.Stream OpenRead(string path) => System.IO.File.OpenRead(path);
+    public Stream OpenRead(string path) => File.OpenRead(path);
 
-    public void CreateDirectory(string path) => System.IO.Directory.CreateDirectory(path);
+    public void CreateDirectory(string path) => Directory.CreateDirectory(path);
 
-    public void WriteAllText(string path, string content) => System.IO.File.WriteAllText(path, content);
+    public void WriteAllText(string path, string content) => File.WriteAllText(path, content);
 
-    public void WriteAllBytes(string path, byte[] content) => System.IO.File.WriteAllBytes(path, content);
+    public void WriteAllBytes(string path, byte[] content) => File.WriteAllBytes(path, content);
 
-    public void Delete(string path) => System.IO.File.Delete(path);
+    public void Delete(string path) => File.Delete(path);
 
     /// <summary>
     /// Fails closed: an access error reports a link so callers refuse the path, while an I/O error
@@ -61,7 +61,7 @@ public sealed class PhysicalFileSystem : IFileSystem
     {
         try
         {
-            return (System.IO.File.GetAttributes(path) & System.IO.FileAttributes.ReparsePoint) != 0;
+            return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
         }
         catch (IOException)
         {

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using TelvoRix.Core.Cache;
 using TelvoRix.Core.Engine;
@@ -60,7 +61,7 @@ public sealed class ScanContext
     /// reads are not memoized (the first reader accounts the diagnostic). This is a
     /// time/memory cache beside the persisted ScanCache result cache.
     /// </summary>
-    public System.Collections.Concurrent.ConcurrentDictionary<string, TextContent> TextCache { get; } =
+    public ConcurrentDictionary<string, TextContent> TextCache { get; } =
         new(StringComparer.Ordinal);
 
     /// <summary>The files whose <see cref="SourceFile.Language"/> is one of <paramref name="languages"/>.</summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
@@ -147,7 +148,7 @@ public sealed class Baseline
         var document = new BaselineDocument
         {
             Version = 1,
-            GeneratedUtc = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+            GeneratedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
             ToolVersion = result.ToolVersion,
             Findings = result.Findings
                 .OrderBy(finding => finding.Location.File, StringComparer.Ordinal)

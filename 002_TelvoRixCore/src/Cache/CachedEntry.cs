@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TelvoRix.Core.Abstractions;
@@ -68,7 +70,7 @@ public sealed class ScanCache
 
     /// <summary>Lowercase hex SHA-256 of the UTF-8 text.</summary>
     public static string ComputeHash(string text)
-        => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+        => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     public bool TryGet(string scannerId, string relativePath, string contentHash, string packHash, out IReadOnlyList<Finding> findings)
     {
