@@ -67,8 +67,6 @@ public sealed record PolicyDocument
         }
 
         // The empty dictionary set in the initializer is replaced here by the filtered overrides.
-        document = document with { SeverityOverrides = overrides };
-
-        return document;
+        return document with { SeverityOverrides = overrides };
     }
 }
