@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using TelvoRix.Core.Model;
 
@@ -24,8 +25,8 @@ public sealed class JUnitReportWriter : IReportWriter
 
         var builder = new StringBuilder();
         builder.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n");
-        builder.Append("<testsuites name=\"6Source\" tests=\"").Append(ordered.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))
-               .Append("\" failures=\"").Append(failures.ToString(System.Globalization.CultureInfo.InvariantCulture))
+        builder.Append("<testsuites name=\"6Source\" tests=\"").Append(ordered.Count.ToString(CultureInfo.InvariantCulture))
+               .Append("\" failures=\"").Append(failures.ToString(CultureInfo.InvariantCulture))
                .Append("\" errors=\"0\">\n");
 
         // Grouping by wire name with an ordinal sort makes the suite order stable and independent
@@ -33,15 +34,15 @@ public sealed class JUnitReportWriter : IReportWriter
         foreach (var group in ordered.GroupBy(finding => finding.Category.ToWire()).OrderBy(group => group.Key, StringComparer.Ordinal))
         {
             builder.Append("  <testsuite name=\"").Append(E(group.Key)).Append("\" tests=\"")
-                .Append(group.Count().ToString(System.Globalization.CultureInfo.InvariantCulture))
-                .Append("\" failures=\"").Append(group.Count().ToString(System.Globalization.CultureInfo.InvariantCulture))
+                .Append(group.Count().ToString(CultureInfo.InvariantCulture))
+                .Append("\" failures=\"").Append(group.Count().ToString(CultureInfo.InvariantCulture))
                 .Append("\" errors=\"0\">\n");
             foreach (var finding in group)
             {
                 // Each test is named file:line, so two findings of the same rule on one line share
                 // the same classname and name.
                 builder.Append("    <testcase classname=\"").Append(E(finding.Category.ToWire())).Append('.').Append(E(finding.RuleId))
-                    .Append("\" name=\"").Append(E(finding.Location.File)).Append(':').Append(finding.Location.StartLine.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append("\">\n");
+                    .Append("\" name=\"").Append(E(finding.Location.File)).Append(':').Append(finding.Location.StartLine.ToString(CultureInfo.InvariantCulture)).Append("\">\n");
                 builder.Append("      <failure type=\"").Append(E(finding.Severity.ToWire())).Append("\" message=\"").Append(E(finding.Title)).Append("\">\n");
                 // The whole details block goes through E, so code in a snippet cannot break the
                 // XML.

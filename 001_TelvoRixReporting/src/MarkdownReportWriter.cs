@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using TelvoRix.Core.Model;
 
@@ -42,20 +43,20 @@ public sealed class MarkdownReportWriter : IReportWriter
         builder.Append("| Result | Pack | Critical | High | Medium | Low | Info | Total |\n");
         builder.Append("|---|---|---|---|---|---|---|---|\n");
         builder.Append("| ").Append(verdict).Append(" | ").Append(result.RulePack.Name).Append(' ').Append(result.RulePack.Version).Append(" | ")
-               .Append(critical.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" | ")
-               .Append(high.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" | ")
-               .Append(medium.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" | ")
-               .Append(low.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" | ")
-               .Append(info.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" | ")
-               .Append(ordered.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" |\n\n");
+               .Append(critical.ToString(CultureInfo.InvariantCulture)).Append(" | ")
+               .Append(high.ToString(CultureInfo.InvariantCulture)).Append(" | ")
+               .Append(medium.ToString(CultureInfo.InvariantCulture)).Append(" | ")
+               .Append(low.ToString(CultureInfo.InvariantCulture)).Append(" | ")
+               .Append(info.ToString(CultureInfo.InvariantCulture)).Append(" | ")
+               .Append(ordered.Count.ToString(CultureInfo.InvariantCulture)).Append(" |\n\n");
 
-        builder.Append("- **Files scanned:** ").Append(result.Statistics.FilesScanned.ToString(System.Globalization.CultureInfo.InvariantCulture))
-               .Append(" (skipped: ").Append(result.Statistics.FilesSkipped.ToString(System.Globalization.CultureInfo.InvariantCulture))
-               .Append(", excluded by globs: ").Append(result.Statistics.FilesExcluded.ToString(System.Globalization.CultureInfo.InvariantCulture))
+        builder.Append("- **Files scanned:** ").Append(result.Statistics.FilesScanned.ToString(CultureInfo.InvariantCulture))
+               .Append(" (skipped: ").Append(result.Statistics.FilesSkipped.ToString(CultureInfo.InvariantCulture))
+               .Append(", excluded by globs: ").Append(result.Statistics.FilesExcluded.ToString(CultureInfo.InvariantCulture))
                .Append(result.Statistics.FilesExcludedIsApproximate ? "+" : string.Empty).Append(")\n");
-        builder.Append("- **Rules evaluated:** ").Append(result.Statistics.RulesEvaluated.ToString(System.Globalization.CultureInfo.InvariantCulture))
+        builder.Append("- **Rules evaluated:** ").Append(result.Statistics.RulesEvaluated.ToString(CultureInfo.InvariantCulture))
                .Append(" · **pack:** `").Append(result.RulePack.Hash).Append("` · **signed:** ").Append(result.RulePack.Signed ? "yes" : "no").Append('\n');
-        builder.Append("- **Components:** ").Append(result.Components.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('\n');
+        builder.Append("- **Components:** ").Append(result.Components.Count.ToString(CultureInfo.InvariantCulture)).Append('\n');
         // The policy line appears only when a policy was evaluated; otherwise "passed" would
         // mislead.
         if (result.Policy.PolicyPath != null)
@@ -83,19 +84,19 @@ public sealed class MarkdownReportWriter : IReportWriter
                 // Rule IDs and paths sit inside code spans and are not escaped; only the free-text
                 // title goes through Escape.
                 builder.Append("| ").Append(Badge(finding.Severity)).Append(" | `").Append(finding.RuleId).Append("` | `")
-                       .Append(finding.Location.File).Append(':').Append(finding.Location.StartLine.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                       .Append(finding.Location.File).Append(':').Append(finding.Location.StartLine.ToString(CultureInfo.InvariantCulture))
                        .Append("` | ").Append(Escape(finding.Title)).Append(" |\n");
             }
             if (ordered.Count > MaxFindings)
             {
-                builder.Append("\n_").Append((ordered.Count - MaxFindings).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                builder.Append("\n_").Append((ordered.Count - MaxFindings).ToString(CultureInfo.InvariantCulture))
                        .Append(" more finding(s) omitted; see the SARIF/HTML report for the full list._\n");
             }
         }
 
         if (result.Diagnostics.Count > 0)
         {
-            builder.Append("\n<details><summary>").Append(result.Diagnostics.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            builder.Append("\n<details><summary>").Append(result.Diagnostics.Count.ToString(CultureInfo.InvariantCulture))
                    .Append(" diagnostic(s)</summary>\n\n");
             // Diagnostics here keep the input order, unlike the sorted order used in the JSON
             // report.

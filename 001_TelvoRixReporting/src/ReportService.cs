@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using TelvoRix.Core.Abstractions;
 using TelvoRix.Core.Model;
 
@@ -18,8 +21,8 @@ public static class ReportFormat
     public static string SortKey(Finding finding) => string.Join('\u001f', new[]
     {
         finding.Location.File,
-        finding.Location.StartLine.ToString("D8", System.Globalization.CultureInfo.InvariantCulture),
-        finding.Location.StartColumn.ToString("D8", System.Globalization.CultureInfo.InvariantCulture),
+        finding.Location.StartLine.ToString("D8", CultureInfo.InvariantCulture),
+        finding.Location.StartColumn.ToString("D8", CultureInfo.InvariantCulture),
         finding.RuleId,
         finding.Fingerprint
     });
@@ -55,7 +58,7 @@ public static class ReportFormat
         // The same seed always hashes to the same bytes, which keeps identifiers reproducible
         // across runs. Seeds with different text give different UUIDs unless the truncated hashes
         // collide.
-        byte[] data = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(seed))[..16];
+        byte[] data = SHA256.HashData(Encoding.UTF8.GetBytes(seed))[..16];
         // Setting the high nibble of byte 7 to 4 marks version 4. Guid's byte-array constructor
         // reads the first three fields little-endian, so this byte lands in the version position
         // of the text form.
@@ -63,7 +66,7 @@ public static class ReportFormat
         // Forcing the top two bits of byte 8 to 10 sets the RFC 4122 variant. Only 16 of the 32
         // hash bytes are kept, so equal seeds always give equal UUIDs.
         data[8] = (byte)((data[8] & 0x3f) | 0x80);
-        return new Guid(data).ToString("D", System.Globalization.CultureInfo.InvariantCulture);
+        return new Guid(data).ToString("D", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Produces a web-safe relative URI from a source path by escaping each segment and
@@ -100,7 +103,7 @@ public static class ReportFormat
             .ThenBy(component => component.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(component => component.Version, StringComparer.Ordinal)
             .ToList();
-        string timestamp = options.EffectiveTimestamp.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        string timestamp = options.EffectiveTimestamp.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         return (components, timestamp, string.Join('\n', new[] { format, options.BaseName, timestamp }.Concat(components.Select(component => component.Purl))));
     }
 }
