@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using TelvoRix.Core.Engine;
 using TelvoRix.Core.Rules;
 
 namespace TelvoRix.Signatures;
@@ -77,7 +78,7 @@ public static class RuleLinter
 
             foreach (string pattern in patterns)
             {
-                if (!TelvoRix.Core.Engine.SafeRegex.TryCreate(pattern, RegexOptions.CultureInvariant, out Regex? compiled, out string? error))
+                if (!SafeRegex.TryCreate(pattern, RegexOptions.CultureInvariant, out Regex? compiled, out string? error))
                 {
                     issues.Add($"{rule.Id}: invalid regex ({error}).");
                     // A pattern that fails to compile skips the quantifier and length checks,
