@@ -86,10 +86,10 @@ public static class PackVerifier
         var manifestBytes = Encoding.UTF8.GetBytes(fileSystem.ReadAllText(manifestPath));
         var signature = fileSystem.ReadAllText(signaturePath).Trim();
 
-        var verify = VerifyManifest(manifestBytes, signature, publicKeyPem);
-        if (!verify.IsValid)
+        var verification = VerifyManifest(manifestBytes, signature, publicKeyPem);
+        if (!verification.IsValid)
         {
-            return verify;
+            return verification;
         }
 
         var manifest = JsonSerializer.Deserialize<PackManifest>(manifestBytes, ManifestOptions);
@@ -185,10 +185,10 @@ public static class PackVerifier
 
             // The signature covers the raw pack.json bytes as stored, so nothing from the manifest
             // is deserialised or trusted until it passes.
-            var verify = VerifyManifest(manifestBytes, signature, publicKeyPem);
-            if (!verify.IsValid)
+            var verification = VerifyManifest(manifestBytes, signature, publicKeyPem);
+            if (!verification.IsValid)
             {
-                return verify;
+                return verification;
             }
 
             var manifest = JsonSerializer.Deserialize<PackManifest>(manifestBytes, ManifestOptions);
