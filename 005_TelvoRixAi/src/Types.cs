@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Text;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
+using TelvoRix.Core.Secrets;
 
 namespace TelvoRix.Ai;
 
@@ -39,7 +41,7 @@ public sealed class EgressGuard
     {
         ArgumentNullException.ThrowIfNull(prompt);
         var beforeMasks = CountMasks(prompt);
-        var redacted = TelvoRix.Core.Secrets.Redactor.RedactText(prompt);
+        var redacted = Redactor.RedactText(prompt);
         var afterMasks = CountMasks(redacted);
         // Redactions actually performed = new masks than the input already had.
         var performed = Math.Max(0, afterMasks - beforeMasks);
@@ -84,7 +86,7 @@ public sealed class EgressGuard
     {
         ArgumentNullException.ThrowIfNull(text);
         // Any change the redactor makes counts as a potential secret, not only added masks.
-        return !string.Equals(TelvoRix.Core.Secrets.Redactor.RedactText(text), text, StringComparison.Ordinal);
+        return !string.Equals(Redactor.RedactText(text), text, StringComparison.Ordinal);
     }
 
     private static int CountMasks(string text)
@@ -146,11 +148,11 @@ public sealed class DpapiKeyStore : IAiKeyStore
         try
         {
             var protectedBytes = File.ReadAllBytes(path);
-            var plain = System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes, null,
-                System.Security.Cryptography.DataProtectionScope.CurrentUser);
-            return System.Text.Encoding.UTF8.GetString(plain);
+            var plain = ProtectedData.Unprotect(protectedBytes, null,
+                DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(plain);
         }
-        catch (System.Security.Cryptography.CryptographicException) { return null; }
+        catch (CryptographicException) { return null; }
         catch (IOException) { return null; }
     }
 
@@ -162,9 +164,9 @@ public sealed class DpapiKeyStore : IAiKeyStore
             throw new PlatformNotSupportedException("DPAPI key storage is only available on Windows.");
 
         Directory.CreateDirectory(_directory);
-        var plain = System.Text.Encoding.UTF8.GetBytes(key);
-        var encrypted = System.Security.Cryptography.ProtectedData.Protect(plain, null,
-            System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        var plain = Encoding.UTF8.GetBytes(key);
+        var encrypted = ProtectedData.Protect(plain, null,
+            DataProtectionScope.CurrentUser);
         // Overwrites any key already stored for this provider.
         File.WriteAllBytes(FilePath(providerId), encrypted);
     }
