@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using TelvoRix.Core;
 using TelvoRix.Core.Abstractions;
+using TelvoRix.Core.Baseline;
 using TelvoRix.Core.Engine;
 using TelvoRix.Core.Model;
 using TelvoRix.Core.Rules;
@@ -75,7 +76,7 @@ public static class Program
         var fileSystem = new PhysicalFileSystem();
         var result = await RunScanAsync(path, options, fileSystem, loggerFactory);
         var target = options.GetValueOrDefault("--out") ?? Path.Combine(ScanRoot(path), ".telvorix-baseline.json");
-        TelvoRix.Core.Baseline.Baseline.Save(fileSystem, target, result);
+        Baseline.Save(fileSystem, target, result);
         Console.WriteLine($"Baseline of {result.Findings.Count} finding(s) written to {target}");
         return 0;
     }
