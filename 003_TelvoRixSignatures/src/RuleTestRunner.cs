@@ -61,9 +61,7 @@ public static class RuleTestRunner
             }
         }
 
-        // The negative count is recomputed here with the same predicate, so it always equals the
-        // earlier negative count.
-        return new RuleTestResult(rule.Id, positive, rule.Tests.Count(test => !test.Positive), failures);
+        return new RuleTestResult(rule.Id, positive, negative, failures);
     }
 
     /// <summary>
